@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 
 using FendaVia.Influx.Client;
-using FendaVia.Influx.System;
 using Lordetro.Em2s.Application.Authorization;
 
 namespace FendaVia.Influx.WebApi

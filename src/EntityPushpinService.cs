@@ -15,6 +15,7 @@ using FendaVia.Influx.Tags;
 using FendaVia.Influx.WebApi.Geography.Services;
 using FendaVia.Influx.WebApi.Messages;
 using FendaVia.Influx.WebApi.ViewLogging;
+using FendaVia.Influx.WebApi.Geography;
 
 namespace FendaVia.Influx.WebApi
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using FendaVia.Em2s.Hierarchies;
 using FendaVia.Influx.Client.DataSources;
+using FendaVia.Influx.WebApi.Geography;
 
 namespace FendaVia.Influx.WebApi
 {

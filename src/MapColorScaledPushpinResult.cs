@@ -1,6 +1,7 @@
 using System.Runtime.Serialization;
 
 using FendaVia.Influx.Client;
+using FendaVia.Influx.WebApi.Geography;
 
 namespace FendaVia.Influx.WebApi
 {

@@ -3,6 +3,7 @@ using System.Web;
 
 using FendaVia.Influx.Client;
 using FendaVia.Influx.Spatial;
+using FendaVia.Influx.WebApi.Geography;
 
 namespace FendaVia.Influx.WebApi
 {

@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 using System.Web;
 
 using FendaVia.Influx.Client;
+using FendaVia.Influx.WebApi.Geography;
 
 namespace FendaVia.Influx.WebApi
 {

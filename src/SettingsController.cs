@@ -23,6 +23,7 @@ using System.Threading.Tasks;
 using System.Runtime.Serialization;
 using FendaVia.Influx.Simulation;
 using FendaVia.Influx.DataServices;
+using IServiceProvider = System.IServiceProvider;
 
 namespace FendaVia.Influx.WebApi
 {

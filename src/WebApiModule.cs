@@ -50,6 +50,7 @@ namespace FendaVia.Influx.WebApi
             setup.RegisterEntityStoreService<IDataEditTimeSeriesManager, DataEdit.DataEditTimeSeriesTimeSeriesManager>();
             setup.RegisterEntityStoreService<DataEdit.IDataEditFormManager, DataEdit.DataEditFormManager>();
             setup.RegisterEntityStoreService<Events.IEventClientConverter, Events.EventClientConverter>();
+            setup.RegisterEntityStoreService<UnitsOfMeasure.IUnitsManager, UnitsOfMeasure.UnitsManager>();
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using FendaVia.Em2s;
 using FendaVia.Influx.Hierarchies;
 using FendaVia.Influx.Spatial;
+using FendaVia.Em2s.Hierarchies;
 
 namespace FendaVia.Influx.WebApi.Dashboard
 {

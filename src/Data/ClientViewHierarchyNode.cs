@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using FendaVia.Em2s;
 using FendaVia.Influx.Hierarchies;
+using FendaVia.Em2s.Hierarchies;
 
 namespace FendaVia.Influx.WebApi.Data
 {

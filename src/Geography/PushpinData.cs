@@ -4,7 +4,6 @@ namespace FendaVia.Influx.WebApi.Geography
 
     using FendaVia.Em2s.TimeSeries;
     using FendaVia.Influx.Client;
-    using FendaVia.Lordetro.Geography;
 
     /// <summary>
     /// Usefull object to map pushpins with timeseries

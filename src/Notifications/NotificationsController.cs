@@ -9,6 +9,7 @@ namespace FendaVia.Influx.WebApi.Notifications
     using FendaVia.Em2s;
     using FendaVia.Em2s.Runtime;
     using FendaVia.Influx.Execution;
+    using IServiceProvider = System.IServiceProvider;
 
     [Route("api/notifications")]
     [NewtonsoftJsonConvention]

@@ -18,6 +18,7 @@ using FendaVia.Influx.WebApi.Shared.Helper;
 using Lordetro.Application.Web.Api.Exceptions;
 using System.Collections.ObjectModel;
 using TypeExtensions = FendaVia.Em2s.TypeExtensions;
+using FendaVia.Em2s.Hierarchies;
 
 namespace FendaVia.Influx.WebApi.Geography.Services;
 
