@@ -339,7 +339,7 @@ namespace FendaVia.Influx.WebApi
                 }
                 else if (extension.Equals(".svg", StringComparison.OrdinalIgnoreCase))
                 {
-                    contentType = "image/svg";
+                    contentType = "image/svg+xml";
                 }
 
                 var contents = System.IO.File.ReadAllBytes(path);

@@ -654,12 +654,12 @@ namespace FendaVia.Influx.WebApi.Data
         [ProducesResponseType(StatusCodes.Status404NotFound)]
         public async Task<IActionResult> GetDownloadZipForSpecifiedModel([BindRequired] long idModel)
         {
-            Response.ContentType = "application/octet-stream";
-            Response.Headers.Add("Content-Disposition", $"attachment; filename=\"{idModel}.zip\"");
-
             var modelExecution = modelExecutionRepository.GetModelExecutionFromId(idModel);
             if (modelExecution != null)
             {
+                Response.ContentType = "application/octet-stream";
+                Response.Headers.Add("Content-Disposition", $"attachment; filename=\"{idModel}.zip\"");
+
                 var pathModel = modelExecution.RunDirectory;
                 if (!int.TryParse(new DirectoryInfo(modelExecution.RunDirectory).Name, out int idModelResult))
                 {
@@ -686,7 +686,7 @@ namespace FendaVia.Influx.WebApi.Data
                         await fileStream.CopyToAsync(stream);
                     }
                 }
-                return Ok();
+                return new EmptyResult();
             }
 
             return NotFound("Cannot found zip for the specified model.");

@@ -56,11 +56,14 @@ public class EntityInstantQuery
             }
             else if (criteria.ParentId is not null && criteria.ParentId.Value != Guid.Empty)
             {
-                // An invisible or missing parent still returns its visible children, possibly
-                // none.
+                // An invisible or missing parent still returns its visible children; with none
+                // the criteria adds nothing.
                 var entities = await GetEntitiesFromParentIdAsync(store, authorizationChecker, criteria.ParentId.Value)
                     .ConfigureAwait(false);
-                context.AddEntities(criteria.QueryDepth, entities);
+                if (entities.Length > 0)
+                {
+                    context.AddEntities(criteria.QueryDepth, entities);
+                }
             }
         }
 

@@ -209,7 +209,7 @@ internal class EntitySerializer
             // is left to the converter.
             result.Add(FormattableString.Invariant($"\"time\":\"{convertedSample.Time:yyyy-MM-dd}T{convertedSample.Time:HH:mm:ss}Z\""));
             result.Add(FormattableString.Invariant($"\"value\":{convertedSample.Value}"));
-            result.Add($"\"displayValue\":\"{convertedSample.DisplayValue}\"");
+            result.Add($"\"displayValue\":\"{convertedSample.DisplayValue.ToJsonString()}\"");
             result.Add($"\"isValid\":{(convertedSample.IsValid ? "true" : "false")}");
             // Enum names are lowercased, so a sample whose quality is Bad becomes "bad", matching
             // the missing-sample branch.

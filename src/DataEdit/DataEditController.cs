@@ -200,7 +200,7 @@ namespace FendaVia.Influx.WebApi.DataEdit
             foreach (var userSample in filteredSamples)
             {
                 var time = userSample.Time.ToUniversalTime();
-                double sampleValue = userSample.Value.Value!.Value;
+                double sampleValue = timeSeries.Quantity?.DisplayConfiguration?.DisplayUnit?.ConvertTo(userSample.Value.Value!.Value, timeSeries.Quantity.Unit) ?? userSample.Value.Value!.Value; // edited in display unit
                 var isValid = userSample.ValidityStatus is not DataEditSampleStatus.Invalid and not DataEditSampleStatus.ManuallyInvalidated;
                 DataSample<double>? sample = null;
                 if (existingData.TryGetValue(time, out var existingSample) && existingSample.IsNotMissing())

@@ -29,7 +29,7 @@ namespace FendaVia.Influx.WebApi.DataEdit
             Time = dataSample.Time;
             UpdatedTime = dataSample.ArrivalTime;
             Value = dataSample.Value;
-            ValidityStatus = dataSample.Validity == ClientDataSampleValidity.Unknown ? DataEditSampleStatus.Valid : DataEditSampleStatus.Invalid;
+            ValidityStatus = dataSample.Validity != ClientDataSampleValidity.MissingOrInvalid ? DataEditSampleStatus.Valid : DataEditSampleStatus.Invalid;
         }
 
         internal DataEditSample()

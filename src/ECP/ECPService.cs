@@ -86,7 +86,7 @@ public class ECPService : IECPService
 
         // A missing or disabled steady-flow setup on the selected entity yields no view.
         var steadyFlowAreaProperties = GetSteadyFlowProperty(node.Entity as CollectionSystemBase);
-        if (!steadyFlowAreaProperties.Enable)
+        if (steadyFlowAreaProperties?.Enable != true)
         {
             return null;
         }
@@ -151,7 +151,7 @@ public class ECPService : IECPService
         var intervals = computePeriod.Intervals;
 
         // Initialize raw partial result with with ecpm and ecpp for each linkedEntity, to be able to find ok intervals one time
-        foreach (var linkedEntity in siblings)
+        foreach (var linkedEntity in activeEcpComputationAreas)
         {
             var linkedEntityComputation = InitializeComputationInformation(
                         startTime: startTime,
@@ -174,7 +174,7 @@ public class ECPService : IECPService
         var intervalsWithPartialResults = FilterIntervalsWithPartialResults(linkedPartialResults.Values, intervals);
 
         // Remove invalid intervals data from raw partial result 
-        foreach (var linkedEntity in siblings)
+        foreach (var linkedEntity in activeEcpComputationAreas)
         {
             var linkedEntityComputation = linkedEntityComputations[linkedEntity.Id];
             var linkedPartialResult = FilterLinkedEntityConfigurationPartialResults(linkedPartialResults[linkedEntity.Id], intervalsWithPartialResults);
@@ -406,9 +406,9 @@ public class ECPService : IECPService
             WaterproofingCoefficient = ClientFormattedDoubleValue.Create(waterproofingCoefficient, percentQuantity),
             InfiltrationDensityQuantitySymbol = StringHelper.FormatCurrentCulture(EcpReportResources.InfiltrationDensityQuantitySymbol, GetSymbol(volumeQuantity)),
             RainAccumulation = ConvertToClientFormattedDoubleValue(rainalls.Sum(sample => sample.Value), GetSymbol(precipitationQuantity), decimalPlaces: 1),
-            EcppDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecppSamples),
-            EcpmDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecpmSamples),
-            EcpWasteDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecpwSamples)
+            EcppDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecppSamples, volumeQuantity),
+            EcpmDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecpmSamples, volumeQuantity),
+            EcpWasteDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecpwSamples, volumeQuantity)
         };
 
         return entityConfiguration;

@@ -89,7 +89,7 @@ namespace FendaVia.Influx.WebApi.Views
             {
                 Guid id = WebServiceValidationHelper.ParseGuidId(viewid, nameof(viewid));
                 content = this.clientService.GetViewContent(id);
-                var menu = this.clientService.GetMenuItems(false).FirstOrDefault(m => m.ViewId == id);
+                var menu = this.clientService.GetMenuItems(false).SelectMany(m => m.Children == null ? new[] { m } : m.Children.Prepend(m)).FirstOrDefault(m => m.ViewId == id);
                 content = GetUpdatedJsonViewContent(content, menu?.Title);
                 content = ReplaceHierarchyWithPlatformName(content);
             }
@@ -191,7 +191,7 @@ namespace FendaVia.Influx.WebApi.Views
             }
 
             Guid id = WebServiceValidationHelper.ParseGuidId(viewId, nameof(viewId));
-            var item = this.clientService.GetMenuItems(false).FirstOrDefault(m => m.ViewId == id);
+            var item = this.clientService.GetMenuItems(false).SelectMany(m => m.Children == null ? new[] { m } : m.Children.Prepend(m)).FirstOrDefault(m => m.ViewId == id);
             JObject jViewItem = JObject.Parse(viewItem.Content);
             jViewItem.Remove("name");
             string viewContent = jViewItem.ToString();
@@ -383,13 +383,12 @@ namespace FendaVia.Influx.WebApi.Views
         private static string ReplaceHierarchyWithPlatformName(string viewContent)
         {
             var jViewContent = JObject.Parse(viewContent);
-            var hierarchyTokens = jViewContent.SelectToken("$.pages..hierarchy");
-            if (hierarchyTokens != null)
+            foreach (var hierarchyToken in jViewContent.SelectTokens("$.pages..hierarchy").ToList())
             {
-                string hierarchy = hierarchyTokens.ToString();
+                string hierarchy = hierarchyToken.ToString();
                 if (!hierarchy.StartsWith("UD"))
                 {
-                    hierarchyTokens.Replace("UD" + hierarchy);
+                    hierarchyToken.Replace("UD" + hierarchy);
                 }
             }
             return jViewContent.ToString();

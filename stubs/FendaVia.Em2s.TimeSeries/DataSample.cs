@@ -85,7 +85,9 @@ namespace FendaVia.Em2s.TimeSeries
             };
             if (includeRecords)
             {
-                copy.RecordByStatus.CopyFrom(RecordByStatus);
+                // A read sample carries the records of the other statuses only (the versions it replaced or
+                // that replaced it), so a raw sample holds no second raw record.
+                copy.RecordByStatus.CopyFrom(RecordByStatus, Status);
             }
             return copy;
         }
@@ -190,9 +192,9 @@ namespace FendaVia.Em2s.TimeSeries
             records[record.Status] = record;
         }
 
-        internal void CopyFrom(DataSampleRecordCollection<T> other)
+        internal void CopyFrom(DataSampleRecordCollection<T> other, DataSampleStatus? except = null)
         {
-            foreach (var record in other.records.Values)
+            foreach (var record in other.records.Values.Where(r => r.Status != except))
             {
                 records[record.Status] = record;
             }

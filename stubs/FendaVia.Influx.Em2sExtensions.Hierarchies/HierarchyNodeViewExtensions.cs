@@ -121,8 +121,12 @@ namespace FendaVia.Influx.Em2sExtensions.Hierarchies
                 .Where(n => n != null)
                 .Select(n => new ClientHierarchyNode
                 {
+                    Id = n.Id,
                     Name = n.Name == null ? null : (string)n.Name,
-                    Order = n.Node?.Order ?? 0
+                    Order = n.Node?.Order ?? 0,
+                    HasChildren = n.HasChildren,
+                    EntityId = n.GetEntity()?.Id,
+                    EntityType = n.GetEntity()?.GetType().Name
                 })
                 .ToList();
         }

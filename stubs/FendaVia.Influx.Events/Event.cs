@@ -77,6 +77,12 @@ namespace FendaVia.Influx.Events
             {
                 occurrence.Event = this;
             }
+
+            // The platform keeps an open event's end at its latest detection: the end of its last occurrence, else its start.
+            if (EndTime == default)
+            {
+                EndTime = occurrences.Count > 0 ? occurrences.Max(o => o.EndTime) : StartTime;
+            }
         }
     }
 

@@ -63,9 +63,16 @@ namespace FendaVia.Influx.Execution
             return File.Exists(path) ? EntityJsonFormat.Read(File.ReadAllText(path), null) : Array.Empty<EntityBase>();
         }
 
+        // Null when no entity has the id (callers test for it, e.g. DataEditController); an entity of another type
+        // is an error.
         public T GetEntity<T>(Guid id) where T : class
         {
-            var entity = GetEntity(id);
+            var entity = GetEntityIfExists(id);
+            if (entity == null)
+            {
+                return null;
+            }
+
             return entity as T ?? throw new ArgumentException($"The entity {id} is a {entity.GetType().Name}, not a {typeof(T).Name}.", nameof(id));
         }
 

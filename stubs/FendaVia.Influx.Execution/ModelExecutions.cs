@@ -51,9 +51,12 @@ namespace FendaVia.Influx.Execution
             return !string.IsNullOrWhiteSpace(Errors);
         }
 
+        // A relative RunDirectory is taken as below the data directory.
         internal ModelExecutionInformation Copy()
         {
-            return (ModelExecutionInformation)MemberwiseClone();
+            var copy = (ModelExecutionInformation)MemberwiseClone();
+            copy.RunDirectory = string.IsNullOrEmpty(RunDirectory) ? RunDirectory : Path.Combine(InfluxEnvironment.DataDirectory, RunDirectory);
+            return copy;
         }
     }
 

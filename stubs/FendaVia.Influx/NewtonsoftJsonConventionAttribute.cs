@@ -101,6 +101,32 @@ namespace FendaVia.Influx
             }
         }
 
+        // Resolves "$type" among the loaded assemblies (none is loaded for it) and refuses a type that is not a subclass.
+        private sealed class SubclassBinder : ISerializationBinder
+        {
+            private readonly Type baseType;
+
+            public SubclassBinder(Type baseType)
+            {
+                this.baseType = baseType;
+            }
+
+            public Type BindToType(string assemblyName, string typeName)
+            {
+                var type = AppDomain.CurrentDomain.GetAssemblies()
+                    .Where(a => assemblyName == null || a.GetName().Name == assemblyName)
+                    .Select(a => a.GetType(typeName))
+                    .FirstOrDefault(t => t != null);
+                return type != null && baseType.IsAssignableFrom(type) ? type : throw new JsonSerializationException($"'{typeName}' is not a {baseType.Name}.");
+            }
+
+            public void BindToName(Type serializedType, out string assemblyName, out string typeName)
+            {
+                assemblyName = serializedType.Assembly.GetName().Name;
+                typeName = serializedType.FullName;
+            }
+        }
+
         private sealed class NewtonsoftJsonBodyModelBinder : IModelBinder
         {
             public async Task BindModelAsync(ModelBindingContext bindingContext)
@@ -118,6 +144,12 @@ namespace FendaVia.Influx
                 try
                 {
                     var settings = GetSettings(httpContext.RequestServices);
+                    if (bindingContext.ModelType.IsAbstract)
+                    {
+                        // An abstract body is named by its "$type" (as TypeNameHandling.Auto writes it); only its subclasses are accepted.
+                        settings = new JsonSerializerSettings(settings) { TypeNameHandling = TypeNameHandling.Auto, MetadataPropertyHandling = MetadataPropertyHandling.ReadAhead, SerializationBinder = new SubclassBinder(bindingContext.ModelType) };
+                    }
+
                     bindingContext.Result = ModelBindingResult.Success(JsonConvert.DeserializeObject(body, bindingContext.ModelType, settings));
                 }
                 catch (JsonException exception)
