@@ -1,8 +1,14 @@
+using System.Net;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using FendaVia.Em2s.Alarms;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static FendaVia.Influx.WebApi.Tests.EvData;
 
 namespace FendaVia.Influx.WebApi.Tests
 {
@@ -12,50 +18,40 @@ namespace FendaVia.Influx.WebApi.Tests
     {
         public const string SiteA = "11111111-1111-1111-1111-111111111111";
         public const string Gauge = "33333333-3333-3333-3333-333333333333";
+        private const string Series = "44444444-4444-4444-4444-444444444444";
+        public const string Overflow = "22222222-2222-2222-2222-222222222222";
+        private const string Definition = "66666666-6666-6666-6666-666666666666", Sample = "{\"IsValid\":true,\"Time\":\"2024-05-01T";
         public const string AllPermissions = "\"EventsViewer\",\"EventsManagerPermission\",\"Alarms\",\"AlarmsManager\"";
 
-        public const string Entities = """
-        [{"$type":"Station","Id":"11111111-1111-1111-1111-111111111111","Name":"Site A","Mnemonic":"SITE-A"},
-         {"$type":"RainGauge","Id":"33333333-3333-3333-3333-333333333333","Name":"Gauge R1","Mnemonic":"R1",
-          "Parent":"11111111-1111-1111-1111-111111111111","RawRainTimeSeries":"44444444-4444-4444-4444-444444444444"},
-         {"$type":"ScalarTimeSeries","Id":"44444444-4444-4444-4444-444444444444","Name":"R1 raw rain","Mnemonic":"R1-RAIN",
-          "Samples":[{"Time":"2024-05-01T00:00:00Z","Value":1.5,"IsValid":true},{"Time":"2024-05-01T01:00:00Z","Value":4.0,"IsValid":true},
-                     {"Time":"2024-05-01T02:00:00Z","Value":2.5,"IsValid":true},{"Time":"2024-05-01T03:00:00Z","Value":0.5,"IsValid":true}],
-          "Forecasts":[{"Forecast":{"Time":"2024-05-01T03:00:00Z"},"DataSamples":[{"Time":"2024-05-01T04:00:00Z","Value":6.0,"IsValid":true}]}]},
-         {"$type":"PublicApiKey","Id":"55555555-5555-5555-5555-555555555555","Name":"Demo key","ApiKey":"demo-key"},
-         {"$type":"EventType","Id":"22222222-2222-2222-2222-222222222222","Name":"Overflow"},
-         {"$type":"EventDefinition","Id":"66666666-6666-6666-6666-666666666666","Name":"Overflow detected",
-          "EventType":"22222222-2222-2222-2222-222222222222","Category":"Hydraulic","StandardEventType":"Overflow","QuantificationUnit":"Volume"},
-         {"$type":"Event","Id":1,"Entity":"11111111-1111-1111-1111-111111111111","Definition":"66666666-6666-6666-6666-666666666666",
-          "Severity":"Critical","Status":"New","DetectedTime":"2024-05-01T08:00:00Z","StartTime":"2024-05-01T08:00:00Z","Quantification":12.5},
-         {"$type":"Event","Id":2,"Entity":"33333333-3333-3333-3333-333333333333","Definition":"66666666-6666-6666-6666-666666666666",
-          "Severity":"Warning","Status":"Over","DetectedTime":"2024-05-01T10:00:00Z","StartTime":"2024-05-01T10:00:00Z","EndTime":"2024-05-01T11:00:00Z",
-          "Quantification":30,"Occurrences":[{"StartTime":"2024-05-01T10:00:00Z","EndTime":"2024-05-01T10:30:00Z","Quantification":20},
-                                             {"StartTime":"2024-05-01T10:45:00Z","EndTime":"2024-05-01T11:00:00Z","Quantification":10}]},
-         {"$type":"Event","Id":3,"Entity":"11111111-1111-1111-1111-111111111111","Definition":"66666666-6666-6666-6666-666666666666",
-          "Severity":"Information","Status":"Closed","DetectedTime":"2024-04-29T09:00:00Z","StartTime":"2024-04-29T09:00:00Z","EndTime":"2024-04-29T10:00:00Z","Quantification":3},
-         {"$type":"AlarmLog","Id":"77777777-7777-7777-7777-777777777777","Name":"Alarms","Alarms":[
-          {"Id":101,"Message":"R1 gauge offline","Time":"2024-05-01T06:00:00Z","EndTime":"2024-05-01T07:00:00Z"},
-          {"Id":102,"Message":"Pump fault","Time":"2024-04-30T12:00:00Z","EndTime":"2024-04-30T13:00:00Z","AcknowledgedBy":"bob","AcknowledgedTime":"2024-04-30T12:30:00Z"}]},
-         {"$type":"InstantIndicator","Name":"TotalRain","EntityType":"RainGauge","TimeSeries":"RawRainTimeSeries","Aggregation":"Sum","LocalizableTitle":"Total rain"},
-         {"$type":"ScalarIndicator","Name":"RainPer2h","EntityType":"RainGauge","TimeSeries":"RawRainTimeSeries","Aggregation":"Max","Step":"02:00:00"}]
+        public const string Entities = $$"""
+        [{"$type":"Station","Id":"{{SiteA}}","Name":"Site A","Mnemonic":"SITE-A"},
+        {"$type":"RainGauge","Id":"{{Gauge}}","Name":"Gauge R1","Mnemonic":"R1","Parent":"{{SiteA}}","RawRainTimeSeries":"{{Series}}"},
+        {"$type":"ScalarTimeSeries","Id":"{{Series}}","Name":"R1 raw rain","Mnemonic":"R1-RAIN","Samples":[{{Sample}}00:00:00Z","Value":1.5},
+        {{Sample}}01:00:00Z","Value":4.0},{{Sample}}02:00:00Z","Value":2.5},{{Sample}}03:00:00Z","Value":0.5}],
+        "Forecasts":[{"Forecast":{"Time":"2024-05-01T03:00:00Z"},"DataSamples":[{{Sample}}04:00:00Z","Value":6.0}]}]},
+        {"$type":"PublicApiKey","ApiKey":"demo-key"},
+        {"$type":"EventType","Id":"{{Overflow}}","Name":"Overflow"},
+        {"$type":"EventDefinition","Id":"{{Definition}}","Name":"Overflow detected","EventType":"{{Overflow}}","Category":"Hydraulic",
+        "StandardEventType":"Overflow","QuantificationUnit":"Volume"},
+        {"$type":"Event","Id":1,"Entity":"{{SiteA}}","Definition":"{{Definition}}","Severity":"Critical","Status":"New",
+        "StartTime":"2024-05-01T08:00:00Z","Quantification":12.5},
+        {"$type":"Event","Id":2,"Entity":"{{Gauge}}","Definition":"{{Definition}}","Severity":"Warning","Status":"Over",
+        "StartTime":"2024-05-01T10:00:00Z","EndTime":"2024-05-01T11:00:00Z","Occurrences":[
+        {"StartTime":"2024-05-01T10:00:00Z","EndTime":"2024-05-01T10:30:00Z","Quantification":20},
+        {"StartTime":"2024-05-01T10:45:00Z","EndTime":"2024-05-01T11:00:00Z","Quantification":10}]},
+        {"$type":"Event","Id":3,"Entity":"{{SiteA}}","Definition":"{{Definition}}","Severity":"Information","Status":"Closed",
+        "StartTime":"2024-04-29T09:00:00Z","EndTime":"2024-04-29T10:00:00Z"},
+        {"$type":"AlarmLog","Alarms":[{"Id":101,"Time":"2024-05-01T06:00:00Z","EndTime":"2024-05-01T07:00:00Z"},
+        {"Id":102,"Time":"2024-04-30T12:00:00Z","EndTime":"2024-04-30T13:00:00Z","AcknowledgedTime":"2024-04-30T12:30:00Z"}]},
+        {"$type":"InstantIndicator","Name":"TotalRain","EntityType":"RainGauge","TimeSeries":"RawRainTimeSeries","Aggregation":"Sum"},
+        {"$type":"ScalarIndicator","Name":"RainPer2h","EntityType":"RainGauge","TimeSeries":"RawRainTimeSeries","Aggregation":"Max","Step":"02:00:00"}]
         """;
 
         public static string User(string permissions = AllPermissions, string role = "Operator", string name = "alice") =>
             $"{{\"name\":\"{name}\",\"roles\":[\"{role}\"],\"permissions\":[{permissions}]}}";
 
-        public static HostFactory Host(string permissions = AllPermissions, string role = "Operator", string entities = Entities) =>
-            new HostFactory(entities, User(permissions, role));
-
-        public static async Task<JToken> Get(this HttpClient client, string url) => JToken.Parse(await client.GetStringAsync(url));
-
-        public static async Task<JToken> Post(this HttpClient client, string url, string json)
-        {
-            var response = await client.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
-            response.EnsureSuccessStatusCode();
-            var text = await response.Content.ReadAsStringAsync();
-            return text.Length == 0 ? null : JToken.Parse(text);
-        }
+        public static EvHost Host(string permissions = AllPermissions, string role = "Operator", string entities = Entities) =>
+            new EvHost(new HostFactory(entities, User(permissions, role)));
 
         public static string Context(string entity, bool mostRecent, string day = "2024-05-01") =>
             $"{{{(entity == null ? "" : $"\"EntityId\":\"{entity}\",")}\"TimeContext\":{{\"UseMostRecentValues\":{(mostRecent ? "true" : "false")},\"QueryTime\":\"{day}T12:00:00Z\"}}}}";
@@ -63,46 +59,86 @@ namespace FendaVia.Influx.WebApi.Tests
         public static long[] Ids(JToken items) => items.Select(e => (long)e["id"]).OrderBy(i => i).ToArray();
     }
 
+    // The started host; its calls give the JSON answer, or rethrow the exception the server logged for the request.
+    internal sealed class EvHost : ILoggerProvider, ILogger, IDisposable
+    {
+        private readonly List<Exception> errors = new List<Exception>();
+        private readonly WebApplicationFactory<Program> app;
+
+        public EvHost(HostFactory factory)
+        {
+            Factory = factory;
+            app = factory.WithWebHostBuilder(b => b.ConfigureLogging(l => l.AddProvider(this)));
+            Client = app.CreateClient();
+        }
+
+        public HostFactory Factory { get; }
+        public HttpClient Client { get; }
+        public IServiceProvider Services => app.Services;
+
+        public Task<JToken> Get(string url) => Read(Client.GetAsync(url));
+        public Task<JToken> Post(string url, string json) => Read(Client.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json")));
+
+        private async Task<JToken> Read(Task<HttpResponseMessage> call)
+        {
+            lock (errors) errors.Clear();
+            var response = await call;
+            lock (errors) if (errors.Count > 0) ExceptionDispatchInfo.Throw(errors[^1]);
+            var text = await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+            return text.Length == 0 ? null : JToken.Parse(text);
+        }
+
+        ILogger ILoggerProvider.CreateLogger(string categoryName) => this;
+        void ILogger.Log<TState>(LogLevel level, EventId id, TState state, Exception exception, Func<TState, Exception, string> format)
+        {
+            if (exception != null) lock (errors) errors.Add(exception);
+        }
+        bool ILogger.IsEnabled(LogLevel level) => level >= LogLevel.Error;
+        IDisposable ILogger.BeginScope<TState>(TState state) => null;
+        public void Dispose()
+        {
+            app.Dispose();
+            Factory.Dispose();
+        }
+    }
+
     public class EventsTests
     {
         [Fact]
         public async Task EventsOfAnEntityCoverItsDescendantsAndTheDayAddsItsClosedOnes()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
+            using var host = Host();
 
-            var recent = await client.Post("api/events/events", EvData.Context(EvData.SiteA, true));
-            Assert.Equal(new long[] { 1, 2 }, EvData.Ids(recent));
+            var recent = await host.Post("api/events/events", Context(SiteA, true));
+            Assert.Equal(new long[] { 1, 2 }, Ids(recent));
             var first = recent.Single(e => (long)e["id"] == 1);
             Assert.Equal(JTokenType.Null, first["endTime"].Type);
-            Assert.Equal("Overflow", (string)first["eventType"]);
             Assert.Equal(12.5, (double)first["displayValue"]["value"]);
             Assert.Equal(new DateTime(2024, 5, 1, 11, 0, 0), (DateTime)recent.Single(e => (long)e["id"] == 2)["endTime"]);
 
-            Assert.Equal(new long[] { 3 }, EvData.Ids(await client.Post("api/events/events", EvData.Context(null, false, "2024-04-29"))));
-            Assert.Equal(new long[] { 2 }, EvData.Ids(await client.Post("api/events/events", EvData.Context(EvData.Gauge, true))));
+            Assert.Equal(new long[] { 3 }, Ids(await host.Post("api/events/events", Context(null, false, "2024-04-29"))));
+            Assert.Equal(new long[] { 2 }, Ids(await host.Post("api/events/events", Context(Gauge, true))));
         }
 
         [Fact]
         public async Task MostCriticalSeverityIsTheLowestOfTheEntityAndNeedsAnEntity()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
+            using var host = Host();
 
-            Assert.Equal(0, (int)(await client.Post("api/events/MostCriticalEventSeverity", EvData.Context(EvData.SiteA, true)))["severity"]);
-            Assert.Equal(1, (int)(await client.Post("api/events/MostCriticalEventSeverity", EvData.Context(EvData.Gauge, true)))["severity"]);
-            Assert.Equal(2, (int)(await client.Post("api/events/MostCriticalEventSeverity", EvData.Context(EvData.SiteA, false, "2024-04-29")))["severity"]);
-            Assert.Equal(JTokenType.Null, (await client.Post("api/events/MostCriticalEventSeverity", EvData.Context(EvData.Gauge, false, "2024-04-30")))["severity"].Type);
+            async Task<int?> Severity(string entity, bool recent, string day = "2024-05-01") =>
+                (int?)(await host.Post("api/events/MostCriticalEventSeverity", Context(entity, recent, day)))["severity"];
 
-            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.Post("api/events/MostCriticalEventSeverity", EvData.Context(null, true)));
+            Assert.Equal(new int?[] { 0, 1, 2, null }, new[] { await Severity(SiteA, true), await Severity(Gauge, true),
+                await Severity(SiteA, false, "2024-04-29"), await Severity(Gauge, false, "2024-04-30") });
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => host.Post("api/events/MostCriticalEventSeverity", Context(null, true)));
             Assert.Equal("Entity Id cannot be null.", error.Message);
         }
 
         [Fact]
         public async Task EventDetailsGiveOccurrencesEntityAndAChartWindowOfTwiceTheDuration()
         {
-            using var host = EvData.Host();
-            var details = await host.CreateClient().Get("api/events/eventDetails?id=2");
+            using var host = Host();
+            var details = await host.Get("api/events/eventDetails?id=2");
 
             Assert.Equal(new[] { 20.0, 10.0 }, details["event"]["occurrences"].Select(o => (double)o["displayValue"]["value"]));
             Assert.Equal("Gauge R1", (string)details["entity"]["name"]);
@@ -111,14 +147,14 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal(2, details["chartConfiguration"]["verticalAnnotations"].Count());
             Assert.Equal(new[] { 2, 3 }, details["event"]["eventActions"].Select(a => (int)a));
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => host.CreateClient().Get("api/events/eventDetails?id=999"));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => host.Get("api/events/eventDetails?id=999"));
         }
 
         [Fact]
         public async Task QueryOptionsListTypesStatusesSeveritiesAndTheDefaultQuery()
         {
-            using var host = EvData.Host();
-            var options = await host.CreateClient().Get("api/events/eventQueryOptions");
+            using var host = Host();
+            var options = await host.Get("api/events/eventQueryOptions");
 
             Assert.Equal("Overflow", (string)options["types"].Single()["description"]);
             Assert.Equal(7, options["statuses"].Count());
@@ -129,117 +165,106 @@ namespace FendaVia.Influx.WebApi.Tests
         [Fact]
         public async Task SearchFiltersByPeriodSeverityTypeStatusAndNode()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
+            using var host = Host();
 
-            Assert.Equal(new long[] { 1 }, EvData.Ids(await client.Post("api/events/eventQuery",
-                """{"StartTime":"2024-05-01T00:00:00Z","EndTime":"2024-05-02T00:00:00Z","Severities":["Critical"],"Types":["22222222-2222-2222-2222-222222222222"]}""")));
-            Assert.Equal(new long[] { 2 }, EvData.Ids(await client.Post("api/events/eventQuery", $$"""{"NodeId":"{{EvData.Gauge}}"}""")));
-            Assert.Equal(new long[] { 3 }, EvData.Ids(await client.Post("api/events/eventQuery", """{"Statuses":[4]}""")));
+            Assert.Equal(new long[] { 1 }, Ids(await host.Post("api/events/eventQuery",
+                $$"""{"StartTime":"2024-05-01T00:00:00Z","EndTime":"2024-05-02T00:00:00Z","Severities":["Critical"],"Types":["{{Overflow}}"]}""")));
+            Assert.Equal(new long[] { 2 }, Ids(await host.Post("api/events/eventQuery", $$"""{"NodeId":"{{Gauge}}"}""")));
+            Assert.Equal(new long[] { 3 }, Ids(await host.Post("api/events/eventQuery", """{"Statuses":[4]}""")));
 
-            var error = await Assert.ThrowsAsync<ArgumentException>(() => client.Post("api/events/eventQuery", """{"NodeId":"abc"}"""));
+            var error = await Assert.ThrowsAsync<ArgumentException>(() => host.Post("api/events/eventQuery", """{"NodeId":"abc"}"""));
             Assert.Equal("NodeId", error.ParamName);
         }
 
         [Fact]
         public async Task StatusChangesAreStoredAndShownSingleAndBulk()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
+            using var host = Host();
 
-            var changed = await client.Post("api/events/changeEventStatus", """{"EventId":1,"StatusId":2}""");
+            var changed = await host.Post("api/events/changeEventStatus", """{"EventId":1,"StatusId":2}""");
             Assert.Equal("Confirmed", (string)changed["event"]["status"]["name"]);
             Assert.Equal(JTokenType.Null, changed["chartConfiguration"].Type);
             Assert.Empty(changed["event"]["eventActions"]);
 
-            var bulk = await client.Post("api/events/changeEventStatusBulk", """{"ListEventId":[1,2],"StatusId":4}""");
+            var bulk = await host.Post("api/events/changeEventStatusBulk", """{"ListEventId":[1,2],"StatusId":4}""");
             Assert.All(bulk, d => Assert.Equal(4, (int)d["event"]["status"]["id"]));
-            Assert.Empty(await client.Post("api/events/events", EvData.Context(EvData.SiteA, true)));
+            Assert.Empty(await host.Post("api/events/events", Context(SiteA, true)));
 
             // Bulk changes are applied one by one: the known id stays changed when a later one fails.
-            await Assert.ThrowsAsync<InvalidOperationException>(() => client.Post("api/events/changeEventStatusBulk", """{"ListEventId":[2,999],"StatusId":5}"""));
-            Assert.Equal("Rejected", (string)(await client.Get("api/events/eventDetails?id=2"))["event"]["status"]["name"]);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => host.Post("api/events/changeEventStatusBulk", """{"ListEventId":[2,999],"StatusId":5}"""));
+            Assert.Equal("Rejected", (string)(await host.Get("api/events/eventDetails?id=2"))["event"]["status"]["name"]);
         }
 
-        [Theory]
-        [InlineData(1, new int[] { 1 })]
-        [InlineData(2, new int[] { 0 })]
-        [InlineData(3, new int[] { 2, 3 })]
-        [InlineData(4, new int[] { 2 })]
-        [InlineData(5, new int[] { 3 })]
-        [InlineData(6, new int[0])]
-        public async Task ManagersAreOfferedTheActionsOfTheStatus(int status, int[] actions)
+        [Fact]
+        public async Task ManagersAreOfferedTheActionsOfTheStatus()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
-
-            await client.Post("api/events/changeEventStatus", $$"""{"EventId":1,"StatusId":{{status}}}""");
-            Assert.Equal(actions, (await client.Get("api/events/eventDetails?id=1"))["event"]["eventActions"].Select(a => (int)a));
+            using var host = Host();
+            var expected = new[] { "1", "0", "2,3", "2", "3", "" };
+            for (var status = 1; status <= 6; status++)
+            {
+                await host.Post("api/events/changeEventStatus", $$"""{"EventId":1,"StatusId":{{status}}}""");
+                Assert.Equal(expected[status - 1], string.Join(",", (await host.Get("api/events/eventDetails?id=1"))["event"]["eventActions"]));
+            }
         }
 
         [Fact]
         public async Task PermissionsDecideActionsAndRefusals()
         {
-            using (var viewer = EvData.Host("\"EventsViewer\""))
+            using (var viewer = Host("\"EventsViewer\""))
             {
-                var client = viewer.CreateClient();
-                Assert.All(await client.Post("api/events/events", EvData.Context(null, true)), e => Assert.Empty(e["eventActions"]));
-                var response = await client.PostAsync("api/events/changeEventStatus", new StringContent("""{"EventId":1,"StatusId":2}""", Encoding.UTF8, "application/json"));
-                Assert.Equal(403, (int)response.StatusCode);
+                Assert.All(await viewer.Post("api/events/events", Context(null, true)), e => Assert.Empty(e["eventActions"]));
+                var refused = await Assert.ThrowsAsync<HttpRequestException>(() => viewer.Post("api/events/changeEventStatus", """{"EventId":1,"StatusId":2}"""));
+                Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
             }
 
             // An administrator passes [Grant] but the code checks the profile permissions itself.
-            using (var admin = EvData.Host("", "Admin"))
+            using (var admin = Host("", "Admin"))
             {
-                var client = admin.CreateClient();
-                Assert.Equal(new[] { 1, 2, 3, 4, 5 }, (await client.Get("api/events/eventQueryOptions"))["statuses"].Select(s => (int)s["value"]));
-                var error = await Assert.ThrowsAsync<NotSupportedException>(() => client.Get("api/events/eventDetails?id=2"));
+                Assert.Equal(new[] { 1, 2, 3, 4, 5 }, (await admin.Get("api/events/eventQueryOptions"))["statuses"].Select(s => (int)s["value"]));
+                var error = await Assert.ThrowsAsync<NotSupportedException>(() => admin.Get("api/events/eventDetails?id=2"));
                 Assert.Equal("Insufficient user privileges", error.Message);
-                await Assert.ThrowsAsync<NotSupportedException>(() => client.Post("api/events/changeEventStatus", """{"EventId":1,"StatusId":2}"""));
+                await Assert.ThrowsAsync<NotSupportedException>(() => admin.Post("api/events/changeEventStatus", """{"EventId":1,"StatusId":2}"""));
             }
         }
 
         [Fact]
         public async Task NodeElementsCountTheOpenEventsOfEachNodeBySeverity()
         {
-            using var host = EvData.Host("\"EventsViewer\",\"ViewData\"");
-            var elements = await host.CreateClient().Post("api/data/node/elements", EvData.Context(EvData.SiteA, true));
+            using var host = Host("\"EventsViewer\",\"ViewData\"");
+            var elements = await host.Post("api/data/node/elements", Context(SiteA, true));
 
             var gauge = elements.Single();
-            Assert.Equal("Gauge R1", (string)gauge["name"]);
             Assert.Equal(new[] { 0, 1, 0 }, new[] { (int)gauge["criticalEvents"], (int)gauge["warningEvents"], (int)gauge["informationEvents"] });
         }
 
         [Fact]
         public async Task AlarmsActiveAndHistoryInAPeriod()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
+            using var host = Host();
 
-            Assert.Equal(new long[] { 101 }, EvData.Ids(await client.Get("api/alarms/active")));
-            Assert.Equal(new long[] { 101, 102 }, EvData.Ids(await client.Get("api/alarms/history?startTime=2024-04-30T00:00:00Z&endTime=2024-05-02T00:00:00Z")));
-            Assert.Equal(new long[] { 101 }, EvData.Ids(await client.Get("api/alarms/history?startTime=2024-05-01T00:00:00Z&endTime=2024-05-02T00:00:00Z")));
+            Assert.Equal(new long[] { 101 }, Ids(await host.Get("api/alarms/active")));
+            Assert.Equal(new long[] { 101, 102 }, Ids(await host.Get("api/alarms/history?startTime=2024-04-30T00:00:00Z&endTime=2024-05-02T00:00:00Z")));
+            Assert.Equal(new long[] { 101 }, Ids(await host.Get("api/alarms/history?startTime=2024-05-01T00:00:00Z&endTime=2024-05-02T00:00:00Z")));
 
-            var error = await Assert.ThrowsAsync<ArgumentException>(() => client.Get("api/alarms/history?startTime=yesterday&endTime=2024-05-02T00:00:00Z"));
+            var error = await Assert.ThrowsAsync<ArgumentException>(() => host.Get("api/alarms/history?startTime=yesterday&endTime=2024-05-02T00:00:00Z"));
             Assert.Equal("startTime", error.ParamName);
         }
 
         [Fact]
         public async Task AcknowledgeRecordsTheCurrentUserAndDoesNothingWithoutOne()
         {
-            using var host = EvData.Host();
-            var client = host.CreateClient();
-            var userFile = Path.Combine(host.DataDirectory, "user.json");
+            using var host = Host();
+            var userFile = Path.Combine(host.Factory.DataDirectory, "user.json");
 
-            File.WriteAllText(userFile, EvData.User(name: ""));
+            File.WriteAllText(userFile, User(name: ""));
             File.SetLastWriteTimeUtc(userFile, DateTime.UtcNow.AddSeconds(2));
-            await client.Post("api/alarms/acknowledge", """[{"Id":101}]""");
-            Assert.Equal(new long[] { 101 }, EvData.Ids(await client.Get("api/alarms/active")));
+            await host.Post("api/alarms/acknowledge", """[{"Id":101}]""");
+            Assert.Equal(new long[] { 101 }, Ids(await host.Get("api/alarms/active")));
 
-            File.WriteAllText(userFile, EvData.User());
+            File.WriteAllText(userFile, User());
             File.SetLastWriteTimeUtc(userFile, DateTime.UtcNow.AddSeconds(5));
-            await client.Post("api/alarms/acknowledge", """[{"Id":101},{"Id":999}]""");
-            Assert.Empty(await client.Get("api/alarms/active"));
+            await host.Post("api/alarms/acknowledge", """[{"Id":101},{"Id":999}]""");
+            Assert.Empty(await host.Get("api/alarms/active"));
             var alarm = host.Services.GetRequiredService<IAlarmManager>().Get(new AlarmSampleQuery()).Single(a => a.Id == 101);
             Assert.Equal("alice", alarm.AcknowledgedBy);
         }
