@@ -64,6 +64,15 @@ namespace FendaVia.Influx.WebApi.Configuration
 
             foreach (var mapping in mappings)
             {
+                // An element mapping of a collection applies its children to the element at its index.
+                if (mapping.IsArray && target is System.Collections.IEnumerable elements)
+                {
+                    var element = elements.Cast<Object>().ElementAtOrDefault(mapping.ArrayIndex ?? 0);
+                    if (element != null && mapping.Children != null)
+                        ProcessRow(mapping.Children, row, element);
+                    continue;
+                }
+
                 var prop = type.Properties.SingleOrDefault(p => p.Name == mapping.PropertyName) ?? type.Properties.SingleOrDefault(p => p.DataMemberName == mapping.PropertyName);
                 if (prop != null)
                 {
@@ -80,6 +89,9 @@ namespace FendaVia.Influx.WebApi.Configuration
                     if (mapping.Children != null && mapping.Children.Length > 0)
                     {
                         var children = prop.GetValue(target);
+                        // The children of an embedded reference describe its instance.
+                        if (children is IEntityReference reference)
+                            children = reference.Instance;
                         if (children != null)
                             ProcessRow(mapping.Children, row, children);
                     }

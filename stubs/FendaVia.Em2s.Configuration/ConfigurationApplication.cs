@@ -8,6 +8,11 @@ namespace FendaVia.Em2s.Configuration
     {
     }
 
+    // The running configuration application (one per host).
+    public class ConfigurationApplication : IConfigurationApplication
+    {
+    }
+
     public class ConfigurationApplicationModuleSetup
     {
         private readonly IServiceCollection services;

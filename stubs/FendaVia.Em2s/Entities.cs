@@ -35,9 +35,16 @@ namespace FendaVia.Em2s
 
         public string Mnemonic { get; set; }
 
+        // An entity must have a name.
         public virtual ObjectValidationResult Validate(IConfigurationApplication application)
         {
-            return new ObjectValidationResult { Errors = new List<ObjectValidationError>() };
+            var errors = new List<ObjectValidationError>();
+            if (string.IsNullOrWhiteSpace(Name))
+            {
+                errors.Add(new ObjectValidationError { Type = ObjectValidationErrorType.Error, Message = $"The {GetType().Name} {Id} has no name." });
+            }
+
+            return new ObjectValidationResult { Errors = errors };
         }
 
         public override string ToString()

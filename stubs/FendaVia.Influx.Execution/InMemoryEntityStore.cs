@@ -76,9 +76,10 @@ namespace FendaVia.Influx.Execution
             return entity as T ?? throw new ArgumentException($"The entity {id} is a {entity.GetType().Name}, not a {typeof(T).Name}.", nameof(id));
         }
 
+        // Null when no entity has the id (GeographyController and DataController test the result with is/as).
         public EntityBase GetEntity(Guid id)
         {
-            return GetEntityIfExists(id) ?? throw new KeyNotFoundException($"No entity has the id {id}.");
+            return GetEntityIfExists(id);
         }
 
         public EntityBase GetEntityIfExists(Guid id)

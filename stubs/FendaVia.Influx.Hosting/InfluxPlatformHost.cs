@@ -80,6 +80,7 @@ namespace FendaVia.Influx.Hosting
             services.AddSingleton<IEntityStore>(sp => sp.GetRequiredService<InMemoryEntityStore>());
             services.AddSingleton<ModelMetadata>();
             services.AddSingleton<IModelMetadata>(sp => sp.GetRequiredService<ModelMetadata>());
+            services.AddSingleton<IConfigurationApplication, ConfigurationApplication>();
             services.AddSingleton<FormattedDataSampleConverter>();
             services.AddSingleton<IFormattedDataSampleConverter>(sp => sp.GetRequiredService<FormattedDataSampleConverter>());
             services.AddSingleton<IExtendedFormattedDataSampleConverter>(sp => sp.GetRequiredService<FormattedDataSampleConverter>());

@@ -2,15 +2,16 @@
 // (observed, best of observed and forecast, last forecast) a query reads.
 namespace FendaVia.Influx
 {
+    // Numbers as GeographyService's messages give them to clients: 0 None, 1 Sum, 2 Min, 3 Max, 4 Avg.
     public enum AggregationFunction
     {
-        None,
-        Last,
-        Sum,
-        Min,
-        Max,
-        Average,
+        None = 0,
+        Sum = 1,
+        Min = 2,
+        Max = 3,
+        Average = 4,
         Avg = Average,
+        Last = 5,
     }
 
     public enum DataSamplesTypes
