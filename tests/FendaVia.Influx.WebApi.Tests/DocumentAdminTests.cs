@@ -100,7 +100,7 @@ namespace FendaVia.Influx.WebApi.Tests
 
             var export = JObject.Parse(File.ReadAllText(fileName));
             File.Delete(fileName);
-            Assert.Equal(4.5, (double)Assert.Single(export["timeSeries"][0]["samples"])["value"]);
+            Assert.Equal(4.5, (double)Assert.Single(export["timeSeries"]![0]!["samples"]!)["value"]);
 
             var bad = (JObject)await Post(client, "api/data-admin/exportSpatialData?id=abc&startTime=2024-01-01T00:00:00Z&endTime=2024-01-02T00:00:00Z");
             Assert.Equal("Failed", (string)(await Post(client, "api/data-admin/exportSpatialData/wait", bad.ToString()))["state"]);
