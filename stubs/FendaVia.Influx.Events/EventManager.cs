@@ -1,6 +1,8 @@
 // Stand-in for the platform's event manager: holds the events and event definitions of the entities file in
 // memory, answers queries over them and changes them only where the module asks (status change, recompute).
+// A status change is published on the "events" notification thread.
 using FendaVia.Em2s;
+using FendaVia.Em2s.Runtime;
 using FendaVia.Influx.Client;
 using FendaVia.Influx.Execution;
 using FendaVia.Influx.Utils;
@@ -81,12 +83,14 @@ namespace FendaVia.Influx.Events
     public class InMemoryEventManager : IEventManager
     {
         private readonly IExecutionEntityStore entityStore;
+        private readonly NotificationManager notificationManager;
         private readonly object gate = new object();
         private readonly List<Event> events;
 
-        public InMemoryEventManager(IExecutionEntityStore entityStore)
+        public InMemoryEventManager(IExecutionEntityStore entityStore, NotificationManager notificationManager)
         {
             this.entityStore = entityStore;
+            this.notificationManager = notificationManager;
 
             foreach (var definition in DataFileRecords.Load<EventDefinition>())
             {
@@ -130,6 +134,8 @@ namespace FendaVia.Influx.Events
                 stored.Status = info.Status;
                 @event.Status = info.Status;
             }
+
+            notificationManager.Publish("events", new Notification { Type = "EventStatusChanged", Content = @event.Id });
         }
 
         // No content provider is registered with this stand-in: the generic entity details are used.

@@ -94,7 +94,8 @@ namespace FendaVia.Influx.Hosting
 
             // Runtime, users and authorization.
             services.AddSingleton<IEm2sRuntime, Em2sRuntime>();
-            services.AddSingleton<INotificationManager, NotificationManager>();
+            services.AddSingleton<NotificationManager>();
+            services.AddSingleton<INotificationManager>(sp => sp.GetRequiredService<NotificationManager>());
             services.AddSingleton<IAuthorizationChecker, AuthorizationChecker>();
             services.AddSingleton<IAuthorizationProvider, AuthorizationProvider>();
             services.AddSingleton<IUserClient, UserClient>();
