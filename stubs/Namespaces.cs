@@ -1,6 +1,7 @@
 // Stand-in for platform namespaces that src/ imports but takes no type from. A namespace exists for a referencing
 // project only through a type declared in it, so each gets one empty internal class (internal is enough for a
-// using directive to resolve, and keeps the placeholder out of src/'s name lookup).
+// using directive to resolve, and keeps the placeholder out of src/'s name lookup). A parent namespace exists
+// through its children's placeholders.
 
 namespace FendaVia.Em2s.Application.Authorization
 {
@@ -101,13 +102,6 @@ namespace FendaVia.Influx.Hierarchies.ViewService
 }
 
 namespace FendaVia.Influx.Metrology.Models
-{
-    internal static class NamespacePlaceholder
-    {
-    }
-}
-
-namespace FendaVia.Influx.Modeling
 {
     internal static class NamespacePlaceholder
     {

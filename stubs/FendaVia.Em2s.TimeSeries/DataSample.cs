@@ -111,11 +111,6 @@ namespace FendaVia.Em2s.TimeSeries
             Status = top.Status;
             UpdatedTime = top.UpdatedTime;
         }
-
-        internal static DataSample<T> CreateMissing(DateTime time)
-        {
-            return new DataSample<T> { Time = time, UpdatedTime = time, IsValid = false, IsMissing = true, Status = DataSampleStatus.Raw };
-        }
     }
 
     // One stored version of a sample (the raw value, a reconstruction, an estimate or a user correction).

@@ -125,16 +125,6 @@ namespace FendaVia.Influx.Client
     // A name with a number, as indicators compute it.
     public class NamedValue
     {
-        public NamedValue()
-        {
-        }
-
-        public NamedValue(string name, double? value)
-        {
-            this.Name = name;
-            this.Value = value;
-        }
-
         public string Name { get; set; }
 
         public double? Value { get; set; }

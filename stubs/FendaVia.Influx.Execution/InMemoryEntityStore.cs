@@ -187,21 +187,6 @@ namespace FendaVia.Influx.Execution
             }
         }
 
-        // Removes the entity with that id; false when there is none.
-        public bool Remove(Guid id)
-        {
-            lock (sync)
-            {
-                if (!entitiesById.Remove(id, out var entity))
-                {
-                    return false;
-                }
-
-                entities.Remove(entity);
-                return true;
-            }
-        }
-
         private void AddLocked(EntityBase entity)
         {
             if (entity == null)

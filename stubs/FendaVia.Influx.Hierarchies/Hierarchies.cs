@@ -7,8 +7,7 @@ namespace FendaVia.Influx.Hierarchies
 {
     public enum HierarchyNodeCategory
     {
-        Primary,
-        Secondary
+        Primary
     }
 
     public static class StandardHierarchies

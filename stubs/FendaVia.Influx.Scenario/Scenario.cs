@@ -1,6 +1,5 @@
-// Stand-in for the platform's scenario view service. Adapting views and entity details to simulation
-// scenarios is the platform's scenario engine, which is not rebuilt: this stand-in leaves the content as it is
-// and gives an empty scenario configuration.
+// Stand-in for the platform's scenario view service contract and its empty scenario configuration. Adapting views
+// and entity details to simulation scenarios is the platform's scenario engine, which is not rebuilt.
 using FendaVia.Influx.Client;
 
 namespace FendaVia.Influx.Scenario
@@ -18,25 +17,4 @@ namespace FendaVia.Influx.Scenario
         Task AdaptEntityDetailsAsync(EntityDetails details, int[] simulationIds);
     }
 
-    public class PassThroughScenarioViewService : IScenarioViewService
-    {
-        public PassThroughScenarioViewService()
-        {
-        }
-
-        public DashboardScenarioConfiguration GetDashboardScenarioConfiguration(string content)
-        {
-            return new DashboardScenarioConfiguration();
-        }
-
-        public Task<string> AdaptContentAsync(string content, int[] simulationIds)
-        {
-            return Task.FromResult(content);
-        }
-
-        public Task AdaptEntityDetailsAsync(EntityDetails details, int[] simulationIds)
-        {
-            return Task.CompletedTask;
-        }
-    }
 }

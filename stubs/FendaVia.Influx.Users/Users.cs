@@ -68,20 +68,15 @@ namespace FendaVia.Influx.Users
         void SetUserName(string userName);
     }
 
-    // Remembers the last user name given, for background work started on that user's behalf.
+    // Takes the user name given for background work started on that user's behalf; nothing here reads it back.
     public class UserNameProvider : IUserNameProvider
     {
-        private string userName;
-
         public UserNameProvider()
         {
         }
 
-        internal string UserName => Volatile.Read(ref userName);
-
         public void SetUserName(string userName)
         {
-            Volatile.Write(ref this.userName, userName);
         }
     }
 
