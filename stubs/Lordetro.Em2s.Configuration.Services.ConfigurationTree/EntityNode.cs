@@ -36,6 +36,11 @@ namespace Lordetro.Em2s.Configuration.Services.ConfigurationTree
         {
             return new EntityNodeBuilder();
         }
+
+        internal EntityNode Copy()
+        {
+            return (EntityNode)MemberwiseClone();
+        }
     }
 
     public class EntityNodeBuilder
@@ -115,20 +120,7 @@ namespace Lordetro.Em2s.Configuration.Services.ConfigurationTree
         // Each call gives a new node holding the values set so far.
         public EntityNode Build()
         {
-            return new EntityNode
-            {
-                TypeName = node.TypeName,
-                Id = node.Id,
-                Name = node.Name,
-                FullName = node.FullName,
-                DisplayName = node.DisplayName,
-                Description = node.Description,
-                LoadOnDemandChildren = node.LoadOnDemandChildren,
-                Children = node.Children,
-                IconCssClass = node.IconCssClass,
-                CommandIdentifier = node.CommandIdentifier,
-                OwnerId = node.OwnerId
-            };
+            return node.Copy();
         }
     }
 
