@@ -201,7 +201,7 @@ internal class EntitySerializer
             result.Add("\"quantityId\":null");
         }
 
-        if (dataSample is not null)
+        if (dataSample is { IsMissing: false })
         {
             var convertedSample = _formattedDataSampleConverter.GetFormattedDataSample(timeSeries, dataSample);
 

@@ -111,6 +111,11 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal("0.75 \"", (string)rain["displayValue"]);
             Assert.Equal(new[] { "Station S1", "Gauge G1", "Station S0" }, items[1].Select(e => (string)e["name"]));
 
+            // Before the series' first sample the sample is missing.
+            var early = JArray.Parse(await (await h.Post("entities/instantsnapshot", $"{{\"timeContext\":{{\"queryTime\":\"2024-05-01T09:00:00Z\"}},\"criterias\":[{{\"entityId\":\"{G(13)}\",\"queryDepth\":0}}]}}")).Content.ReadAsStringAsync());
+            Assert.Equal(JTokenType.Null, early[0]["rawRainTimeSeries"]["value"].Type);
+            Assert.True((bool)early[0]["rawRainTimeSeries"]["isMissing"]);
+
             var noTime = await h.Post("entities/instantsnapshot", "{\"criterias\":[]}");
             Assert.Equal(HttpStatusCode.InternalServerError, noTime.StatusCode);
         }
