@@ -20,6 +20,7 @@ using FendaVia.Influx.Execution;
 using FendaVia.Influx.Hierarchies;
 using FendaVia.Influx.Indicators;
 using FendaVia.Influx.OfflineSimulation;
+using FendaVia.Influx.Scenario;
 using FendaVia.Influx.Sewer;
 using FendaVia.Influx.Simulation;
 using FendaVia.Influx.Spatial;
@@ -122,6 +123,7 @@ namespace FendaVia.Influx.Hosting
             services.AddSingleton<IModelExecutionRepository, InMemoryModelExecutionRepository>();
             services.AddSingleton<IComputeDispatcherFactory, RecordingComputeDispatcherFactory>();
             services.AddSingleton<IClientService, ClientService>();
+            services.AddSingleton<IScenarioViewService, ScenarioViewService>();
             services.AddSingleton<IDocumentManager, InMemoryDocumentManager>();
             services.AddSingleton<IAlarmManager, InMemoryAlarmManager>();
             services.AddSingleton<IEventManager, InMemoryEventManager>();

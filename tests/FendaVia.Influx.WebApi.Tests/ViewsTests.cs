@@ -73,6 +73,7 @@ namespace FendaVia.Influx.WebApi.Tests
 
             var scenario = await client.GetStringAsync($"api/views/scenario-configuration?viewid={OverviewView}");
             Assert.Equal("{}", scenario);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("api/views/scenario-configuration?viewid=nope")).StatusCode);
         }
 
         [Fact]
