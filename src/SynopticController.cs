@@ -231,12 +231,12 @@ namespace FendaVia.Influx.WebApi
             byte[] imageContent = this.synopticManager.GetImage(fileName);
 
             // A name with no extension is served as PNG.
-            if (string.Equals(Path.GetExtension(fileName), ".png", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(Path.GetExtension(fileName)))
+            if (Path.GetExtension(fileName) == ".png" || string.IsNullOrWhiteSpace(Path.GetExtension(fileName)))
             {
                 return File(imageContent, "image/png", fileName);
             }
 
-            if (string.Equals(Path.GetExtension(fileName), ".svg", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetExtension(fileName) == ".svg")
             {
                 return File(imageContent, "image/svg+xml", fileName);
             }

@@ -58,8 +58,8 @@ namespace FendaVia.Influx.WebApi.Public
             ValidateWebApiKey(apikey);
             var timeserie = this.GetScalarTimeSeriesByTag(timeSeriesTag);
 
-            var startTime = WebServiceValidationHelper.ParseDateTime(start, "start");
-            var endTime = WebServiceValidationHelper.ParseDateTime(end, "end");
+            var startTime = WebServiceValidationHelper.ParseDateTime(start, "startTime");
+            var endTime = WebServiceValidationHelper.ParseDateTime(end, "endTime");
 
             var requestedType = ParseDataSamplesQueryType(type);
             DataSample<double>[] dataSamples = null;
@@ -169,8 +169,8 @@ namespace FendaVia.Influx.WebApi.Public
         public ApiEvent[] GetEvents(string apikey, string start, string end)
         {
             ValidateWebApiKey(apikey);
-            var startTime = WebServiceValidationHelper.ParseDateTime(start, "start");
-            var endTime = WebServiceValidationHelper.ParseDateTime(end, "end");
+            var startTime = WebServiceValidationHelper.ParseDateTime(start, "startTime");
+            var endTime = WebServiceValidationHelper.ParseDateTime(end, "endTime");
 
 
             var query = new EventQuery

@@ -50,7 +50,7 @@ namespace FendaVia.Influx.WebApi.Tests
             // LastForecast is parsed but has no reading.
             await Assert.ThrowsAsync<NotSupportedException>(() => host.Get("api/public/v1.0/demo-key/scalardata/U" + Period + "&type=LastForecast"));
             var start = await Assert.ThrowsAsync<ArgumentException>(() => host.Get("api/public/v1.0/demo-key/scalardata/U?start=x&end=2024-05-02T00:00:00Z"));
-            Assert.Equal("start", start.ParamName);
+            Assert.Equal("startTime", start.ParamName);
         }
 
         [Fact]
