@@ -2,10 +2,9 @@
 // renders it as a PNG image kept in memory under a name (values coloured with the colour scale named like the
 // layer, or a rainbow, over the grid's range; missing values transparent).
 using System.Collections.Concurrent;
-using System.Drawing;
-using System.IO.Compression;
 using FendaVia.Em2s;
 using FendaVia.Influx.Execution;
+using SkiaSharp;
 
 namespace FendaVia.Influx.Spatial
 {
@@ -56,91 +55,26 @@ namespace FendaVia.Influx.Spatial
             return imageName != null && images.TryGetValue(imageName, out var content) ? content : null;
         }
 
+        // One pixel per grid cell in the colorizer's colour, missing cells transparent, encoded as PNG by SkiaSharp.
         private static byte[] RenderPng(RasterImageResult raster, ColorizerInterpoler colorizer)
         {
-            var width = raster.Columns;
-            var height = raster.Rows;
-            var pixels = new byte[height * (1 + width * 4)];
-            for (var row = 0; row < height; row++)
+            using var bitmap = new SKBitmap(raster.Columns, raster.Rows, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+            bitmap.Erase(SKColors.Transparent);
+            for (var row = 0; row < raster.Rows; row++)
             {
-                var offset = row * (1 + width * 4);
-                pixels[offset] = 0;
-                for (var column = 0; column < width; column++)
+                for (var column = 0; column < raster.Columns; column++)
                 {
-                    var value = raster.Values[row * width + column];
-                    var index = offset + 1 + column * 4;
+                    var value = raster.Values[row * raster.Columns + column];
                     if (value.HasValue)
                     {
                         var color = colorizer.GetColor(value.Value);
-                        pixels[index] = color.R;
-                        pixels[index + 1] = color.G;
-                        pixels[index + 2] = color.B;
-                        pixels[index + 3] = 255;
+                        bitmap.SetPixel(column, row, new SKColor(color.R, color.G, color.B));
                     }
                 }
             }
 
-            using var output = new MemoryStream();
-            output.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-            var header = new byte[13];
-            WriteBigEndian(header, 0, (uint)width);
-            WriteBigEndian(header, 4, (uint)height);
-            header[8] = 8;
-            header[9] = 6;
-            WriteChunk(output, "IHDR", header);
-            using (var compressed = new MemoryStream())
-            {
-                using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, true))
-                {
-                    zlib.Write(pixels);
-                }
-
-                WriteChunk(output, "IDAT", compressed.ToArray());
-            }
-
-            WriteChunk(output, "IEND", Array.Empty<byte>());
-            return output.ToArray();
-        }
-
-        private static void WriteChunk(Stream stream, string type, byte[] data)
-        {
-            var length = new byte[4];
-            WriteBigEndian(length, 0, (uint)data.Length);
-            stream.Write(length);
-            var typeAndData = new byte[4 + data.Length];
-            for (var i = 0; i < 4; i++)
-            {
-                typeAndData[i] = (byte)type[i];
-            }
-
-            Array.Copy(data, 0, typeAndData, 4, data.Length);
-            stream.Write(typeAndData);
-            var crc = new byte[4];
-            WriteBigEndian(crc, 0, Crc32(typeAndData));
-            stream.Write(crc);
-        }
-
-        private static void WriteBigEndian(byte[] buffer, int offset, uint value)
-        {
-            buffer[offset] = (byte)(value >> 24);
-            buffer[offset + 1] = (byte)(value >> 16);
-            buffer[offset + 2] = (byte)(value >> 8);
-            buffer[offset + 3] = (byte)value;
-        }
-
-        private static uint Crc32(byte[] data)
-        {
-            var crc = 0xFFFFFFFFu;
-            foreach (var b in data)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++)
-                {
-                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-                }
-            }
-
-            return crc ^ 0xFFFFFFFFu;
+            using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            return data.ToArray();
         }
     }
 }
