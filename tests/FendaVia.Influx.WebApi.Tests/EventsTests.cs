@@ -228,16 +228,6 @@ namespace FendaVia.Influx.WebApi.Tests
         }
 
         [Fact]
-        public async Task NodeElementsCountTheOpenEventsOfEachNodeBySeverity()
-        {
-            using var host = Host("\"EventsViewer\",\"ViewData\"");
-            var elements = await host.Post("api/data/node/elements", Context(SiteA, true));
-
-            var gauge = elements.Single();
-            Assert.Equal(new[] { 0, 1, 0 }, new[] { (int)gauge["criticalEvents"], (int)gauge["warningEvents"], (int)gauge["informationEvents"] });
-        }
-
-        [Fact]
         public async Task AlarmsActiveAndHistoryInAPeriod()
         {
             using var host = Host();

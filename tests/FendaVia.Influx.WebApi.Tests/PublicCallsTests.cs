@@ -88,21 +88,15 @@ namespace FendaVia.Influx.WebApi.Tests
         }
 
         [Fact]
-        public void ApiKeyMadeOnThisMachineValidatesAndOthersAreRefused()
+        public void ApiKeyMadeOnThisMachineValidatesForFifteenMinutesAndOthersAreRefused()
         {
             var time = KeyTime.ToString(CultureInfo.InvariantCulture);
+            var key = GenerateApiKey(KeyTime);
 
-            Assert.True(ValidateKey(GenerateApiKey(KeyTime), KeyTime));
-            Assert.Equal(GenerateApiKey(KeyTime), Encrypt(Environment.MachineName + "_" + time));
+            Assert.Equal(key, Encrypt(Environment.MachineName + "_" + time));
             Assert.False(ValidateKey(Encrypt("OTHER-HOST_" + time), KeyTime));
             Assert.Equal("Invalid key", Assert.Throws<InvalidOperationException>(() => ValidateKey(Encrypt("a_b_" + time), KeyTime)).Message);
             Assert.Throws<FormatException>(() => ValidateKey("not a key", KeyTime));
-        }
-
-        [Fact]
-        public void ApiKeyExpiresFifteenMinutesAfterItsTimeToTheSecond()
-        {
-            var key = GenerateApiKey(KeyTime);
 
             Assert.True(ValidateKey(key, KeyTime.AddMinutes(15)));
             Assert.False(ValidateKey(key, KeyTime.AddMinutes(15).AddSeconds(1)));

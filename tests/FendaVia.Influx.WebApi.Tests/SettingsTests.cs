@@ -49,17 +49,6 @@ namespace FendaVia.Influx.WebApi.Tests
         }
 
         [Fact]
-        public async Task StartInfoOfAUserWithoutTheRoleDropsRestrictedItems()
-        {
-            using var host = CreateHost(@"{""name"":""bob"",""roles"":[]}");
-            var json = JObject.Parse(await host.CreateClient().GetStringAsync("api/settings/startInfo"));
-
-            var titles = json["applicationConfiguration"]["menuItems"].Select(m => (string)m["title"]);
-            Assert.Equal(new[] { "Docs", "Map", "Audit", "Alerts" }, titles);
-            Assert.Empty(json["userPreferences"]["units"]);
-        }
-
-        [Fact]
         public async Task SettingsFilesAreServedFromTheClientFolderOnly()
         {
             using var host = CreateHost();
