@@ -7,18 +7,18 @@ namespace FendaVia.Influx.Utils
     public class CsvReader
     {
         private readonly TextReader reader;
-        private readonly string delimiter;
+        private readonly char delimiter;
 
         public CsvReader(TextReader reader, string delimiter)
         {
             this.reader = reader ?? throw new ArgumentNullException(nameof(reader));
-            this.delimiter = string.IsNullOrEmpty(delimiter) ? "," : delimiter;
+            this.delimiter = string.IsNullOrEmpty(delimiter) ? ',' : delimiter[0];
         }
 
         // Every record to the end of the text; blank lines are skipped, unquoted cells trimmed.
         public IEnumerable<string[]> ReadToEnd()
         {
-            var options = new CsvReaderOptions { Separator = delimiter[0], HasHeader = false, TrimWhitespace = true };
+            var options = new CsvReaderOptions { Separator = delimiter, HasHeader = false, TrimWhitespace = true };
             using var csv = CsvHelper.CsvReader.Create(reader, options, true);
             var records = new List<string[]>();
             while (csv.Read())
