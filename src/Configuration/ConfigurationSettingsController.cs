@@ -9,7 +9,7 @@ namespace FendaVia.Influx.WebApi.Configuration
 {
     [ExcludeFromCodeCoverage]
     [Route("api/settings")]
-    [AllowAnonymous]
+    [Authorize]
     [NewtonsoftJsonConvention]
     [ApiExplorerSettings(GroupName = "UrbanDrainage")]
     public class ConfigurationSettingsController

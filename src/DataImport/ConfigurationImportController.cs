@@ -12,7 +12,7 @@ using FendaVia.Influx.WebApi.Data.Model;
 namespace FendaVia.Influx.WebApi.DataImport
 {
     [Route("api/import")]
-    [AllowAnonymous]
+    [Authorize]
     [NewtonsoftJsonConvention]
     [ApiExplorerSettings(GroupName = "UrbanDrainage")]
     public class ConfigurationImportController : ControllerBase

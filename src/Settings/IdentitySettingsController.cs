@@ -34,7 +34,6 @@ namespace FendaVia.Influx.WebApi.Settings
                 Authority = identityServerResourceOptions.Authority.ToString(),
                 ClientId = applicationInfo.ApplicationClientId,
                 ScopeClaim = applicationInfo.ApiResourceScopeName,
-                Secret = identityServerResourceOptions.ApplicationSecret,
                 ApplicationId = applicationInfo.Name
             };
         }

@@ -37,6 +37,7 @@ using Lordetro.Em2s.Application.Web.API.Settings;
 using Lordetro.Em2s.Configuration.Services;
 using Lordetro.Em2s.Identity;
 using Lordetro.Em2s.Identity.HttpClients;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -87,6 +88,8 @@ namespace FendaVia.Influx.Hosting
             services.AddSingleton<IExtendedFormattedDataSampleConverter>(sp => sp.GetRequiredService<FormattedDataSampleConverter>());
             services.AddSingleton<DataSourceContextFactory>();
             services.AddSingleton<CurrentUser>();
+            services.AddAuthentication(CurrentUserAuthenticationHandler.SchemeName)
+                .AddScheme<AuthenticationSchemeOptions, CurrentUserAuthenticationHandler>(CurrentUserAuthenticationHandler.SchemeName, null);
             var identity = configuration.GetSection("IdentityServer").Get<IdentityServerResourceOptions>();
             if (identity != null)
             {

@@ -189,6 +189,9 @@ namespace FendaVia.Influx.WebApi.Tests
 
             var (_, updated) = await Send(client, "POST", "api/import/update", $"{{\"entityTargetId\":\"{Plant}\",\"fileContent\":null}}");
             Assert.Contains("0 entities", updated);
+
+            using var anonymous = new HostFactory(Entities, "{\"name\":\"\"}");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await Send(anonymous.CreateClient(), "POST", "api/import/start", $"{{\"fileContent\":\"{file}\"}}")).Status);
         }
 
         [Fact]

@@ -110,7 +110,8 @@ namespace FendaVia.Influx.WebApi.Tests
                 .UseSetting("IdentityServer:ApplicationSecret", "s3cret")).CreateClient();
             var json = JObject.Parse(await client.GetStringAsync("api/identity/settings"));
             Assert.Equal("https://id.example/", (string)json["authority"]);
-            Assert.Equal("s3cret", (string)json["secret"]);
+            // The application's secret is not handed to anonymous callers.
+            Assert.Equal(JTokenType.Null, json["secret"].Type);
             Assert.Equal("influx-web", (string)json["applicationId"]);
         }
 
@@ -122,6 +123,9 @@ namespace FendaVia.Influx.WebApi.Tests
 
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("api/settings/resaveallchildentities?entityId=00000000-0000-0000-0000-0000000000a6")).StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("api/settings/resaveallchildentities?entityId=00000000-0000-0000-0000-0000000000ff")).StatusCode);
+
+            using var anonymous = CreateHost(@"{""name"":""""}");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.CreateClient().GetAsync("api/settings/resaveallchildentities?entityId=00000000-0000-0000-0000-0000000000a6")).StatusCode);
         }
 
         [Fact]
