@@ -181,6 +181,7 @@ namespace FendaVia.Influx.WebApi.Views
         /// </summary>
         [HttpPost]
         [Route("admin/content")]        
+        [Grant("WorkspacePublicViewsEdition")]
         public void AdminSaveView(string viewId, [FromBody] EditViewItem viewItem)
         {
             string fullName = GetLocalViewPath(viewId);
@@ -192,6 +193,10 @@ namespace FendaVia.Influx.WebApi.Views
 
             Guid id = WebServiceValidationHelper.ParseGuidId(viewId, nameof(viewId));
             var item = this.clientService.GetMenuItems(false).SelectMany(m => m.Children == null ? new[] { m } : m.Children.Prepend(m)).FirstOrDefault(m => m.ViewId == id);
+            if (item == null)
+            {
+                throw new InvalidOperationException($"The view {viewId} does not exist.");
+            }
             JObject jViewItem = JObject.Parse(viewItem.Content);
             jViewItem.Remove("name");
             string viewContent = jViewItem.ToString();

@@ -139,6 +139,9 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, refused.StatusCode);
             Assert.Contains("Save view is not allowed on local file", await refused.Content.ReadAsStringAsync());
             Assert.Contains("Local", File.ReadAllText(Path.Combine(host.DataDirectory, "Client", "local.json")));
+
+            var unknown = await client.PostAsync($"api/views/admin/content?viewId={Guid.Empty}", Json("{\"content\":\"{}\"}"));
+            Assert.Contains($"The view {Guid.Empty} does not exist.", await unknown.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -193,6 +196,7 @@ namespace FendaVia.Influx.WebApi.Tests
 
             Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("api/views/admin/create/view")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync($"api/views/admin/menuitems/{Docs}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync($"api/views/admin/content?viewId={OverviewView}", Json("{\"content\":\"{}\"}"))).StatusCode);
             Assert.Single(JArray.Parse(await client.GetStringAsync("api/views/admin/menuitems")), m => (string)m["id"] == Docs);
         }
 
