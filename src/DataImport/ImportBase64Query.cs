@@ -20,7 +20,7 @@ namespace FendaVia.Influx.WebApi.DataImport
         {
             if (!String.IsNullOrWhiteSpace(this.serializedContent))
             {
-                this.Content = Encoding.UTF8.GetBytes(this.serializedContent);
+                this.Content = Convert.FromBase64String(this.serializedContent);
             }
         }
     }

@@ -118,7 +118,10 @@ namespace FendaVia.Influx.WebApi.DataImport
                 }).ToArray();
             }
 
-            result.Errors.AddRange(importedResult.Errors);
+            if (importedResult != null)
+            {
+                result.Errors.AddRange(importedResult.Errors);
+            }
 
             return result;
         }
@@ -144,7 +147,7 @@ namespace FendaVia.Influx.WebApi.DataImport
 
         void ConvertTimeToUtc(IEnumerable<ImportDataSampleRow> rows, CSVDataImport entity)
         {
-            var tz = entity.TimeZone ?? new SystemTimeZone(TimeZoneInfo.Utc.Id);
+            var tz = entity?.TimeZone ?? new SystemTimeZone(TimeZoneInfo.Utc.Id);
 
             foreach (var row in rows)
             {

@@ -1,13 +1,25 @@
+using System.Globalization;
 using System.Net;
 using System.Reflection;
 using System.Text;
 using FendaVia.Influx.Execution;
+using FendaVia.Influx.Execution.WorkUnits.Production;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FendaVia.Influx.WebApi.Tests
 {
+    // A data import of another kind than CSV: the file is the time, without a zone, of one valid sample.
+    public class LineDataImport : DataImportBase
+    {
+        public override DataImportedResult Parse(byte[] content) => new DataImportedResult
+        {
+            ImportedSeries = new[] { new DataImportedSeries { Series = new DataImportSeries { Name = "Value" }, Samples = new[] {
+                new DataImportedDataSample { ImportedTime = DateTime.Parse(Encoding.UTF8.GetString(content), CultureInfo.InvariantCulture), Value = 1, IsValid = true } } } }
+        };
+    }
+
     // Data edit forms, scalar table editor, configuration import and CSV data import (api/dataEdit, api/import).
     public class DataEditImportTests
     {
@@ -213,7 +225,7 @@ namespace FendaVia.Influx.WebApi.Tests
         const string CsvText = "Time;Flow;Spare\n2024-01-01 05:00;5.5;1\n2024-07-01 06:00;7,25\n2024-01-01T09:00:00Z;abc\nbad;1\n";
 
         static Task<JToken> Preview(HttpClient client) =>
-            Json(client, "POST", "api/import/postImport", JObject.FromObject(new { entityId = Csv, content = CsvText }).ToString());
+            Json(client, "POST", "api/import/postImport", JObject.FromObject(new { entityId = Csv, content = Convert.ToBase64String(Encoding.UTF8.GetBytes(CsvText)) }).ToString());
 
         [Fact]
         public async Task ImportPreviewGivesUtcRowsPerTimeAndCountsInvalidCells()
@@ -227,6 +239,12 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal(new[] { 1, 0 }, preview["columns"].Select(c => (int)c["validationErrors"]));
             Assert.Equal(JTokenType.Null, preview["rows"][1]["columns"][1].Type);
             Assert.Equal("Line 5: 'bad' is not a date and time.", (string)Assert.Single(preview["errors"]));
+
+            // An import of another kind has no time zone: its times are UTC.
+            using var other = new HostFactory($"[{{\"$type\":\"LineDataImport\",\"Id\":\"{G(0xc3)}\"}}]", Editor);
+            var rows = (await Json(other.CreateClient(), "POST", "api/import/postImport",
+                JObject.FromObject(new { entityId = G(0xc3), content = Convert.ToBase64String(Encoding.UTF8.GetBytes("2024-01-01 05:00")) }).ToString()))["rows"];
+            Assert.Equal("2024-01-01T05:00:00Z", rows.Single()["time"].ToObject<DateTime>().ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
         }
 
         [Fact]
