@@ -67,6 +67,8 @@ namespace FendaVia.Influx.WebApi.Configuration
                 {
                     foreach (var item in enumerable)
                     {
+                        if (item is IEntityReference { IsEmbedded: true, Instance: not null } itemReference)
+                            itemReference.Instance.Id = Guid.NewGuid();
                         if (item != null)
                             UpdateEmbeddedEntitiesIds(item, visited);
                     }

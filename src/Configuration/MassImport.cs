@@ -82,7 +82,11 @@ namespace FendaVia.Influx.WebApi.Configuration
                         var columnValue = row[column.Index];
                         if (String.IsNullOrWhiteSpace(columnValue) == false)
                         {
-                            prop.SetValue(target, ParseValue(prop, columnValue));
+                            var value = ParseValue(prop, columnValue);
+                            if (value == null)
+                                errors.Add($"The value '{columnValue}' of column {column.Name} is not valid for {prop.Name}.");
+                            else
+                                prop.SetValue(target, value);
                         }
                     }
 
@@ -158,10 +162,10 @@ namespace FendaVia.Influx.WebApi.Configuration
         {
             var result = default(TValue);
 
-            if (action(columnValue, NumberStyles.Any, CultureInfo.CurrentCulture, out result))
+            if (action(columnValue, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result))
                 return result;
 
-            if (action(columnValue, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            if (action(columnValue, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 return result;
 
             return null;

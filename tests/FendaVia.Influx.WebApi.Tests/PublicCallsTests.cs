@@ -26,6 +26,8 @@ namespace FendaVia.Influx.WebApi.Tests
         public EntityReference<PublicCallsPart> Gate { get; set; }
 
         public EntityReference<PublicCallsPart> Linked { get; set; }
+
+        public List<EntityReference<PublicCallsPart>> Parts { get; set; }
     }
 
     public class PublicCallsPart : Entity
@@ -40,7 +42,8 @@ namespace FendaVia.Influx.WebApi.Tests
         [{"$type":"PublicCallsAsset","Id":"@01","Name":"Pump station",
           "Valve":{"Instance":{"$type":"PublicCallsPart","Id":"@02","Name":"valve"},"IsEmbedded":true},
           "Gate":{"Instance":{"$type":"PublicCallsPart","Id":"@03","Name":"gate"},"IsEmbedded":true},
-          "Linked":{"Instance":"@04","IsEmbedded":false}},
+          "Linked":{"Instance":"@04","IsEmbedded":false},
+          "Parts":[{"Instance":{"$type":"PublicCallsPart","Id":"@05","Name":"seal"},"IsEmbedded":true}]},
          {"$type":"PublicCallsPart","Id":"@04","Name":"shared"},
          {"$type":"CollectionSystem","Id":"@10","Description":"template","Surface":1,
           "RainSetting":{"SettleTime":"00:10:00"},"SteadyFlowAreaProperties":{"Enable":false,"SteadyFlowDiagModelAdd":[{"Name":"m0"}]}}]
@@ -162,6 +165,7 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal(("P2", "valve"), (clone.Valve.Instance.Name, asset.Valve.Instance.Name));
             // Embedded entities get new ids; a reference that is not embedded is kept.
             Assert.Equal((false, true), (clone.Valve.Instance.Id == asset.Valve.Instance.Id, clone.Linked.Instance.Id == asset.Linked.Instance.Id));
+            Assert.NotEqual(asset.Parts.Single().Instance.Id, clone.Parts.Single().Instance.Id);
         }
 
         [Fact]
@@ -169,7 +173,7 @@ namespace FendaVia.Influx.WebApi.Tests
         {
             using var host = new HostFactory(Entities);
             var culture = CultureInfo.CurrentCulture;
-            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("fr-FR");
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
             try
             {
                 var added = Import(host.Services, Area, "Name;Surface;SteadyFlowAreaProperties/Enable\nA;1,5;1\nB;2.5;TRUE\nC;3;yes\n")
