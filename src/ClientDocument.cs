@@ -20,6 +20,7 @@ namespace FendaVia.Influx.WebApi
 		[JsonPropertyName(nameof(Content))]
 		public string SerializedContent { get; set; }
 
+		[JsonIgnore]
 		public byte[] Content { get; set; }
 
 		[OnSerializing]

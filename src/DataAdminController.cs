@@ -175,7 +175,7 @@ namespace FendaVia.Influx.WebApi
 		[HttpPost("exportSpatialData")]
 		public ActionResult<ExtendedWebLongRunningOperation> ExportSpatialData(string id, string startTime, string endTime)
 		{
-			var netCDFFileName = Path.Combine(InfluxEnvironment.TempDirectory, StringHelper.FormatCurrentCulture("NetCDF_export_{0:yyyy-MM-dd_HHmmss}.nc", DateTime.Now));
+			var netCDFFileName = Path.Combine(InfluxEnvironment.TempDirectory, StringHelper.FormatCurrentCulture("NetCDF_export_{0:yyyy-MM-dd_HHmmss}_{1:N}.nc", DateTime.Now, Guid.NewGuid()));
 
 			var operation = WaitExportSpatialDataLongRunningManager.Execute(_ =>
 			{

@@ -101,9 +101,9 @@ namespace FendaVia.Influx.WebApi
             result = new MapPushpin(influxEntity) {MapPushpinStatus = this.GetMapPushpinStatusFromHierarchyNode(node)};
             var entityType = entity.GetType();
             result.EntityInfo.Type = SubstituteTypeIfInReplacementDefinitions(entityType).Name;
-            // The filter is matched on the real class name, not the substituted one, so a filter
-            // for RainGauge does not apply to its replacement classes.
-            var filter = filters.FirstOrDefault(filter => filter.Type == entityType.Name);
+            // The filter is matched on the substituted name, the type the type definitions offer
+            // filters for.
+            var filter = filters.FirstOrDefault(filter => filter.Type == result.EntityInfo.Type);
             var filterPropertyValue = filter?.GetValue(influxEntity);
             // A missing filter or a null property value still returns the pushpin, only without a
             // filter value.

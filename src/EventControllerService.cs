@@ -111,6 +111,11 @@ internal class EventControllerService : IEventControllerService
     {
         List<ClientEvent> results = new List<ClientEvent>();
 
+        if (!(await authorizationChecker.HasProfilePermission(InfluxHierarchicalPermissions.EventsViewer)))
+        {
+            throw new NotSupportedException("Insufficient user privileges");
+        }
+
         EventWithParentEntity[] eventsWithEntities = await eventService.GetEventsAsync(query, entityId);
 
         // Checked once before the loop rather than once per event.

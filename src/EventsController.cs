@@ -42,6 +42,7 @@ public class EventsController : ControllerBase
     public async Task<ClientEventInfo[]> GetEvents(
           [FromBody] WebDataQuery query)
     {
+        IsNotNull(query);
         var result = await eventControllerService.GetEventsAsync(GetEventQuery(query), query.EntityId);
         return result;
     }

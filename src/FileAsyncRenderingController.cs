@@ -83,7 +83,7 @@ namespace FendaVia.Influx.WebApi
 				throw new InvalidOperationException("Result file is empty or not ready");
 			}
 
-			var filename = EncodeFilename(file.FileName);
+			var filename = file.FileName;
 			return File(file.Content, file.MimeType, filename);
 		}
 	}

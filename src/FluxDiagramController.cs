@@ -164,9 +164,12 @@ namespace FendaVia.Influx.WebApi
         [ProducesResponseType(204)]
         public IActionResult UpdateFluxDiagram([FromBody] UpdateFluxDiagramViewAdminRequest request)
         {
-            // A null body is rejected, but a null FluxDiagram inside the request is not checked
-            // before ToItem is called on it.
+            // A null body is rejected, and a request without a FluxDiagram is a bad request.
             request.IsNotNull(nameof(request));
+            if (request.FluxDiagram == null)
+            {
+                return BadRequest();
+            }
 
             var fluxDiagramItem = request.FluxDiagram.ToItem();
             fluxDiagramManager.UpdateFluxDiagram(request.FluxDiagramToUpdateId, fluxDiagramItem);

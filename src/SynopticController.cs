@@ -127,6 +127,11 @@ namespace FendaVia.Influx.WebApi
         [ProducesResponseType(204)]
         public IActionResult SaveDefinition([FromBody] SynopticDefinition synoptic)
         {
+            if (synoptic == null)
+            {
+                return BadRequest();
+            }
+
             synopticManager.SaveSynoptic(synoptic.CurrentName, synoptic.NewName, SynopticType.Client, synoptic.Content);
             return NoContent();
         }
@@ -231,18 +236,18 @@ namespace FendaVia.Influx.WebApi
             byte[] imageContent = this.synopticManager.GetImage(fileName);
 
             // A name with no extension is served as PNG.
-            if (Path.GetExtension(fileName) == ".png" || string.IsNullOrWhiteSpace(Path.GetExtension(fileName)))
+            if (Path.GetExtension(fileName).Equals(".png", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(Path.GetExtension(fileName)))
             {
                 return File(imageContent, "image/png", fileName);
             }
 
-            if (Path.GetExtension(fileName) == ".svg")
+            if (Path.GetExtension(fileName).Equals(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 return File(imageContent, "image/svg+xml", fileName);
             }
 
-            // Any extension other than .png or .svg ends in an exception after the image bytes
-            // were already read.
+            // Any extension other than .png or .svg, in any letter case, ends in an exception after
+            // the image bytes were already read.
             throw new NotSupportedException();
         }
 

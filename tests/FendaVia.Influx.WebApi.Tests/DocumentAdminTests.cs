@@ -93,7 +93,7 @@ namespace FendaVia.Influx.WebApi.Tests
 
             var operation = (JObject)await Post(client, $"api/data-admin/exportSpatialData?id={Pump}&startTime=2024-01-01T00:00:00Z&endTime=2024-01-02T00:00:00Z");
             var fileName = (string)operation["fileName"];
-            Assert.Matches(@"NetCDF_export_[\d-]+_\d{6}\.nc$", fileName);
+            Assert.Matches(@"NetCDF_export_[\d-]+_\d{6}_[\da-f]{32}\.nc$", fileName);
             var done = (JObject)await Post(client, "api/data-admin/exportSpatialData/wait", operation.ToString());
             Assert.Equal("Succeeded", (string)done["state"]);
             Assert.Equal(fileName, (string)done["results"]);

@@ -223,6 +223,7 @@ namespace FendaVia.Influx.WebApi.Tests
                 Assert.Equal(new[] { 1, 2, 3, 4, 5 }, (await admin.Get("api/events/eventQueryOptions"))["statuses"].Select(s => (int)s["value"]));
                 var error = await Assert.ThrowsAsync<NotSupportedException>(() => admin.Get("api/events/eventDetails?id=2"));
                 Assert.Equal("Insufficient user privileges", error.Message);
+                Assert.Equal("Insufficient user privileges", (await Assert.ThrowsAsync<NotSupportedException>(() => admin.Post("api/events/events", Context(null, true)))).Message);
                 await Assert.ThrowsAsync<NotSupportedException>(() => admin.Post("api/events/changeEventStatus", """{"EventId":1,"StatusId":2}"""));
             }
         }

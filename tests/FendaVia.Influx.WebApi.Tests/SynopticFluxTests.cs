@@ -80,16 +80,16 @@ namespace FendaVia.Influx.WebApi.Tests
             using var host = new HostFactory();
             var images = Directory.CreateDirectory(Path.Combine(host.DataDirectory, "Synoptics", "Images")).FullName;
             File.WriteAllText(Path.Combine(images, "plant.svg"), "<svg/>");
-            File.WriteAllText(Path.Combine(images, "logo.png"), "png");
+            File.WriteAllText(Path.Combine(images, "logo.PNG"), "png");
             File.WriteAllText(Path.Combine(images, "old.gif"), "gif");
             var client = host.CreateClient();
 
-            Assert.Equal(new[] { "logo.png", "old.gif", "plant.svg" }, JArray.Parse(await client.GetStringAsync("api/synoptic/images")).Values<string>());
+            Assert.Equal(new[] { "logo.PNG", "old.gif", "plant.svg" }, JArray.Parse(await client.GetStringAsync("api/synoptic/images")).Values<string>());
             var svg = await client.GetAsync("api/synoptic/image/plant.svg");
             Assert.Equal("image/svg+xml", svg.Content.Headers.ContentType.MediaType);
             Assert.Equal("attachment", svg.Content.Headers.ContentDisposition.DispositionType);
             Assert.Equal("<svg/>", await svg.Content.ReadAsStringAsync());
-            Assert.Equal("image/png", (await client.GetAsync("api/synoptic/image/logo.png")).Content.Headers.ContentType.MediaType);
+            Assert.Equal("image/png", (await client.GetAsync("api/synoptic/image/logo.PNG")).Content.Headers.ContentType.MediaType);
 
             Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("api/synoptic/image/old.gif")).StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("api/synoptic/image/..%2Fentities.json")).StatusCode);
