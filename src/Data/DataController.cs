@@ -154,9 +154,8 @@ namespace FendaVia.Influx.WebApi.Data
                 }
 
                 traceEventId++;
+                return traceEventId;
             }
-
-            return traceEventId;
         }
 
         [HttpPost]
@@ -627,7 +626,7 @@ namespace FendaVia.Influx.WebApi.Data
         {
             var modelExecution = modelExecutionRepository.GetModelExecutionFromId(id);
 
-            if (modelExecution.UseFileStorage)
+            if (modelExecution?.UseFileStorage == true)
             {
                 double? size = null;
                 if (Directory.Exists(modelExecution.RunDirectory))
@@ -669,7 +668,7 @@ namespace FendaVia.Influx.WebApi.Data
                 var directories = Directory.GetDirectories(pathModel, "*", SearchOption.AllDirectories);
                 var files = Directory.GetFiles(pathModel, "*", SearchOption.AllDirectories);
 
-                using (var archive = new ZipArchive(Response.BodyWriter.AsStream(), ZipArchiveMode.Create))
+                await using (var archive = new ZipArchive(Response.BodyWriter.AsStream(), ZipArchiveMode.Create))
                 {
                     foreach (var directory in directories)
                     {
@@ -681,7 +680,7 @@ namespace FendaVia.Influx.WebApi.Data
                     {
                         var relativePath = Path.GetRelativePath(pathModel, file);
                         var entry = archive.CreateEntry(relativePath);
-                        using var stream = entry.Open();
+                        await using var stream = await entry.OpenAsync();
                         using var fileStream = System.IO.File.OpenRead(file);
                         await fileStream.CopyToAsync(stream);
                     }

@@ -29,10 +29,10 @@ internal class EntitySerializer
 
     private readonly TimeContext _timeContext;
     /// <summary>
-    /// Keyed by series id; a series met twice is serialized once, and the cached fragments are
-    /// reused whether it was first met as a reference or as a property.
+    /// Keyed by series id and whether it is met as a reference; a series met twice in the same
+    /// way is serialized once.
     /// </summary>
-    private readonly Dictionary<Guid, List<string>> _serializedTimeSeries;
+    private readonly Dictionary<(Guid, bool), List<string>> _serializedTimeSeries;
     private readonly Dictionary<Type, PropertyMetadata[]> _propertiesPerType;
     private readonly List<Func<EntityBase, string>> _entityExtensions;
     private readonly IFutureFallbackTimeSeriesService _futureFallbackTimeSeriesService;
@@ -45,7 +45,7 @@ internal class EntitySerializer
     {
         _serviceProvider = serviceProvider;
         _timeContext = timeContext;
-        _serializedTimeSeries = new Dictionary<Guid, List<string>>();
+        _serializedTimeSeries = new Dictionary<(Guid, bool), List<string>>();
         _propertiesPerType = new Dictionary<Type, PropertyMetadata[]>();
         _entityExtensions = new List<Func<EntityBase, string>>();
         _futureFallbackTimeSeriesService = serviceProvider.GetService<IFutureFallbackTimeSeriesService>();
@@ -166,9 +166,9 @@ internal class EntitySerializer
         bool isReference,
         CancellationToken cancellationToken)
     {
-        // Returns the cached fragments, which include id, description and mnemonic only if the
-        // first call had isReference set.
-        if (_serializedTimeSeries.TryGetValue(timeSeries.Id, out var result))
+        // Returns the cached fragments of an earlier call with the same isReference, which adds
+        // id, description and mnemonic.
+        if (_serializedTimeSeries.TryGetValue((timeSeries.Id, isReference), out var result))
         {
             return result;
         }
@@ -227,7 +227,7 @@ internal class EntitySerializer
             result.Add("\"isMissing\":true");
         }
         
-        _serializedTimeSeries.Add(timeSeries.Id, result);
+        _serializedTimeSeries.Add((timeSeries.Id, isReference), result);
         return result;
     }
 

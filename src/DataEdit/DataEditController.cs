@@ -189,7 +189,7 @@ namespace FendaVia.Influx.WebApi.DataEdit
         {
             var correctedEndTime = BoundQueryEndtime(timeSeriesData, endTime);
             var existingData = (await timeSeries.GetDataSamplesAsync(new IntervalTimeSeriesQuery(startTime, correctedEndTime) { IncludeRecordByStatus = true }).ConfigureAwait(false)).ToDictionary(ds => ds.Time, ds => ds);
-            var filteredSamples = timeSeriesData.DataSamples.Where(sample => sample.Value.Value != null && sample.Time < correctedEndTime); //Condition added to prevent saving data samples with a time greater than 'now'
+            var filteredSamples = timeSeriesData.DataSamples.Where(sample => sample.Value.Value != null && sample.Time <= correctedEndTime); //Condition added to prevent saving data samples with a time greater than 'now'
             var lockTime = await timeSeries.GetLockTimeAsync(timeSeriesDataContainer).ConfigureAwait(false);
             if (lockTime.HasValue)
             {

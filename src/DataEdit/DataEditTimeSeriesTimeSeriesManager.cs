@@ -21,7 +21,7 @@ namespace FendaVia.Influx.WebApi.DataEdit
         private readonly ITimeSeriesManager timeSeriesManager;
         private readonly IFormTimeSeriesManager formTimeSeriesManager;
         private readonly IAuthorizationChecker authorizationChecker;
-        private ConcurrentBag<Guid> processedTimeSeriesGuids;
+        private ConcurrentDictionary<Guid, bool> processedTimeSeriesGuids;
 
         public DataEditTimeSeriesTimeSeriesManager(IExecutionEntityStore entityStore, IUserPreferencesManager userPreferencesManager, ITimeSeriesManager timeSeriesManager, IFormTimeSeriesManager formTimeSeriesManager, IAuthorizationChecker authorizationChecker)
         {
@@ -237,7 +237,7 @@ namespace FendaVia.Influx.WebApi.DataEdit
             {
                 // Skips series already reported in this call. With forms running in parallel,
                 // which item ends up owning a shared series depends on timing.
-                if (!processedTimeSeriesGuids.Contains(timeSeries.Id))
+                if (processedTimeSeriesGuids.TryAdd(timeSeries.Id, true))
                 {
                     bool? isCurrentParameter = null;
                     List<FormImpactedSeriesResponse> impactedSeriesList = new();
@@ -279,8 +279,6 @@ namespace FendaVia.Influx.WebApi.DataEdit
                     };
 
                     resultList.Add(formParameterResponse);
-
-                    processedTimeSeriesGuids.Add(timeSeries.Id);
                 }
             }
 

@@ -235,10 +235,10 @@ public class ECPService : IECPService
                 // This is the share of valid days in the whole period, as in the on-screen view.
                 // For example, 20 of 30 gives 0.667.
                 headerEntity.ValidTotalVolumeRatio = percentQuantity.ConvertAndFormatToDisplayUnit(partialResults.ValidIntervals.Length / (double)computePeriod.Intervals.Length).FormattedValue;
-                // This is the mean daily wastewater in display units divided by the theoretical
-                // rejection per capita. For example, 3000 over 30 days is 100 per day, and 100 /
-                // 0.15 gives about 667.
-                headerEntity.TheoreticalPopulationEquivalent = ecpwFormatted.Value / computePeriod.Intervals.Length / theoreticalWaterTightness;
+                // This is the mean daily wastewater of the valid days in display units divided by
+                // the theoretical rejection per capita. For example, 3000 over 30 valid days is 100
+                // per day, and 100 / 0.15 gives about 667.
+                headerEntity.TheoreticalPopulationEquivalent = ecpwFormatted.Value / partialResults.ValidIntervals.Length / theoreticalWaterTightness;
                 headerEntity.RainAccumulationArea = precipitationQuantity.ConvertAndFormatToDisplayUnit(rainFalls.Sum(sample => sample.Value)).FormattedValue;
                 headerEntity.ActiveSurface = activeArea;
                 headerEntity.CorrelationCoefficient = percentQuantity.ConvertAndFormatToDisplayUnit(yRegression.CorrelationCoefficient).FormattedValue;

@@ -62,8 +62,8 @@ namespace FendaVia.Influx.WebApi.ECP
             var end = TimeZoneInfo.ConvertTimeFromUtc(End, clientTimeZone);
 
             // The short date pattern of the UI culture may contain slashes, for example
-            // 01/02/2024, which then end up in the file name.
-            return $"Ecp_{start.ToString("d", CultureInfo.CurrentUICulture)}-{end.ToString("d", CultureInfo.CurrentUICulture)}.csv";
+            // 01/02/2024, which become dashes in the file name.
+            return $"Ecp_{start.ToString("d", CultureInfo.CurrentUICulture).Replace('/', '-')}-{end.ToString("d", CultureInfo.CurrentUICulture).Replace('/', '-')}.csv";
         }
     }
 }

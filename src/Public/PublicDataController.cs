@@ -74,7 +74,7 @@ namespace FendaVia.Influx.WebApi.Public
                     dataSamples = timeserie.GetBestDataSamples(startTime, endTime);
                     break;
                 default:
-                    throw new NotSupportedException();
+                    throw new NotSupportedException(StringHelper.FormatInvariantCulture(WepApiResources.DataQueryTypeIsNotSupported, type));
             }
 
             return (from d in dataSamples select new PublicApiDoubleDataSample(d)).ToArray();

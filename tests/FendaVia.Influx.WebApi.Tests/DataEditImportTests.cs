@@ -161,9 +161,11 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal((11, 0), ((int)samples["02:00"]["validityStatus"], (int)samples["03:00"]["validityStatus"]));
 
             // 00:00 is before the lock: not saved; no lock date unlocks the series.
-            await Send(client, "POST", "api/dataEdit/scalardouble/save", EditSave(Ts1, "null", E("00:00", 99)));
+            // A sample at the end of the period is saved.
+            await Send(client, "POST", "api/dataEdit/scalardouble/save", EditSave(Ts1, "null", $"{E("00:00", 99)},{E("04:00", 5)}"));
             var result = await Json(client, "POST", "api/dataEdit/scalarDouble", TableQuery(Ts1));
             Assert.Equal(1.0, (double)result["data"][0]["dataSamples"][0]["value"]["value"]);
+            Assert.Equal(5.0, (double)result["data"][0]["dataSamples"].Last()["value"]["value"]);
             Assert.Equal(JTokenType.Null, result["data"][0]["timeSeriesInformation"]["lockDate"].Type);
 
             var (status, body) = await Send(client, "POST", "api/dataEdit/scalardouble/save", EditSave(Guid.Empty.ToString(), "null", E("00:00", 1)));

@@ -135,7 +135,8 @@ namespace FendaVia.Influx.WebApi.Tests
             // M3 is subtracted: its steady series starts on day 2 (day 1 has no sample nor one before), its rain 50 on
             // day 3 exceeds M1's 40 (negative ECPm). Day 2 lacks M3 rain and waste samples but has day 1's before it.
             using var host = Host(Seed(m3: new[] { "2:0=0", "1:0=0 3:0=50", "1:0=0" }));
-            var view = await View(host.CreateClient(), 11);
+            var client = host.CreateClient();
+            var view = await View(client, 11);
             var entity = view["entity"];
 
             Assert.Equal((1d, 3d), ((double)view["ValidDays"], (double)view["TotalDays"]));
@@ -144,6 +145,12 @@ namespace FendaVia.Influx.WebApi.Tests
             Assert.Equal((110d, 0d, 300d), (Values(entity["ecppSamples"])[0], Values(entity["ecpmSamples"])[0], Values(entity["instantEcpWasteSample"])[0]));
             // The rain event of day 3 lies outside the valid days.
             Assert.Empty(entity["rainfallPerOverVolumeSamples"]["samples"]);
+
+            // The report's inhabitants are the mean daily wastewater of the valid days: 300/1/0.15.
+            var id = await StartReport(client);
+            Assert.Equal("2", await client.GetStringAsync($"api/fileAsyncRendering/getStatus?id={id}"));
+            var cs1 = (await client.GetStringAsync($"api/fileAsyncRendering/getFile?task={id}")).Split("\r\n").Single(l => l.StartsWith("SS;CS1;"));
+            Assert.Equal(("2000", "300"), (cs1.Split(';')[10], cs1.Split(';')[11]));
         }
 
         [Fact]

@@ -99,7 +99,8 @@ namespace FendaVia.Influx.WebApi.Tests
         {
             using var host = new HostFactory(Entities);
 
-            var result = await Post(host, "mapColoredPushpins", Colored("\"aggregation\":1"));
+            // A type name that names no localizable type adds no pin.
+            var result = await Post(host, "mapColoredPushpins", Colored("\"aggregation\":1").Replace("\"RainGauge\"]", "\"RainGauge\",\"NoSuchType\"]"));
 
             Assert.Equal(new[] { ("G1", 3.5), ("G2", 4.0) }, result["pushpins"].Select(p => ((string)p["name"], (double)p["value"]["value"])));
             Assert.Equal(new[] { "RainGaugeWithIndex", "RainGaugeWithoutIndex" }, Names(result["typesDefinitions"], "typeName"));

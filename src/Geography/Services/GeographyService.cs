@@ -265,7 +265,7 @@ public class GeographyService : IGeographyService
                 typeof(ILocalizableEntity).IsAssignableFrom(t.ClrType))
             .ToReadOnlyCollection();
         var clrTypes = entities
-            .Select(entity => GetLocalizableEntityMetadata(entity, localizableTypes)!.ClrType).Distinct();
+            .Select(entity => GetLocalizableEntityMetadata(entity, localizableTypes)?.ClrType).OfType<Type>().Distinct();
         var nodes = entitiesTags
             .Where(node => clrTypes.Any(x => x.IsAssignableFrom(node.Key))).SelectMany(node => node.Value);
 
