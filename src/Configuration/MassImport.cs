@@ -165,7 +165,7 @@ namespace FendaVia.Influx.WebApi.Configuration
             if (action(columnValue, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out result))
                 return result;
 
-            if (action(columnValue, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
+            if (action(columnValue, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
                 return result;
 
             return null;
