@@ -75,7 +75,7 @@ namespace FendaVia.Influx.WebApi
             {
                 // get all closed events on the current day
                 query.StartTime = timeContext.QueryTime.ToLocalTime().RoundToBeginningOfDay().ToUniversalTime();
-                query.EndTime = timeContext.QueryTime.ToLocalTime().RoundToBeginningOfDay().AddDays(1).ToUniversalTime();
+                query.EndTime = query.StartTime!.Value.ToLocalTime().AddDays(1).ToUniversalTime();
                 query.Status.Add(EventStatus.Closed);
             }
 
