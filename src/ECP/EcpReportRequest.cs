@@ -63,7 +63,7 @@ namespace FendaVia.Influx.WebApi.ECP
 
             // The short date pattern of the UI culture may contain slashes, for example
             // 01/02/2024, which become dashes in the file name.
-            return $"Ecp_{start.ToString("d", CultureInfo.CurrentUICulture).Replace('/', '-')}-{end.ToString("d", CultureInfo.CurrentUICulture).Replace('/', '-')}.csv";
+            return $"Ecp_{start.ToString("d", CultureInfo.CurrentUICulture)}-{end.ToString("d", CultureInfo.CurrentUICulture)}.csv".Replace('/', '-');
         }
     }
 }
