@@ -31,7 +31,7 @@ namespace FendaVia.Influx.WebApi
 		}
 
 		[OnDeserialized]
-		private void OnDeserializing(StreamingContext context)
+		private void OnDeserialized(StreamingContext context)
 		{
 			if (!string.IsNullOrWhiteSpace(SerializedContent))
 			{
