@@ -71,12 +71,12 @@ namespace FendaVia.Influx.WebApi.Cart
                     }
                     break;
                 case UDScalarTimeSeriesDataSourceTypeName:
-                    var UDScalarTimeSeriesDataSource = (UDScalarTimeSeriesDataSource)dataSource;
-                    if (UDScalarTimeSeriesDataSource.EntityId == null || UDScalarTimeSeriesDataSource.EntityId == Guid.Empty)
+                    var udScalarTimeSeriesDataSource = (UDScalarTimeSeriesDataSource)dataSource;
+                    if (udScalarTimeSeriesDataSource.EntityId == null || udScalarTimeSeriesDataSource.EntityId == Guid.Empty)
                     {
-                        if (UDScalarTimeSeriesDataSource.TimeSeriesId == Guid.Empty)
+                        if (udScalarTimeSeriesDataSource.TimeSeriesId == Guid.Empty)
                         {
-                            UDScalarTimeSeriesDataSource.EntityId = entityId;
+                            udScalarTimeSeriesDataSource.EntityId = entityId;
                         }
                     }
                     break;
