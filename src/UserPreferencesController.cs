@@ -33,11 +33,11 @@ namespace FendaVia.Influx.WebApi
         [ProducesResponseType(200)]
         public async Task<ActionResult<UserPreferences>> GetUserPreferences()
         {
-            var userPreferences = await this.userManagementService.GetCurrentUserAsync();
+            var currentUser = await this.userManagementService.GetCurrentUserAsync();
             // An empty user name means the token was accepted but did not map to a user; the
             // claims, header presence and identity settings are logged to diagnose the mismatch
             // before answering 401.
-            if (string.IsNullOrEmpty(userPreferences.UserName))
+            if (string.IsNullOrEmpty(currentUser.UserName))
             {
                 // Every claim type and value is written to the error trace.
                 string claims = string.Join(";", User.Claims.Select(x => $"Type : {x.Type} - Value : {x.Value}"));
@@ -50,9 +50,9 @@ namespace FendaVia.Influx.WebApi
                 return Unauthorized();
             }
 
-            IUserPreferences userAuthenticationPreferences = await this.userPreferencesManager.GetCurrentUserPreferencesAsync();
+            IUserPreferences userPreferences = await this.userPreferencesManager.GetCurrentUserPreferencesAsync();
 
-            return Ok(userAuthenticationPreferences);
+            return Ok(userPreferences);
         }
     }
 }
