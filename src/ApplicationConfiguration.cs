@@ -153,9 +153,7 @@ namespace FendaVia.Influx.WebApi
         internal static ClientMainMenuItem[] GetMainMenuItems(IClientService clientService, User user, IAuthorizationChecker authorizationChecker)
         {
             MainMenuItem[] dbMenuItems = clientService.GetMenuItems(true);
-            ClientMainMenuItem[] allowedMenuItems = FilterUsingUserRoles(user, dbMenuItems, authorizationChecker)
-                                                        .ToArray();
-            return allowedMenuItems;
+            return FilterUsingUserRoles(user, dbMenuItems, authorizationChecker).ToArray();
         }
 
         /// <summary>
@@ -237,8 +235,7 @@ namespace FendaVia.Influx.WebApi
             menusToAdd.AddRange(allowedSettingsMenuItems);
             // The second OrderBy replaces the first, so the final sort is by Order only, ties
             // keeping their list order.
-            ClientMainMenuItem[] result = [.. menusToAdd.OrderBy(i => i.Title).OrderBy(i => i.Order)];
-            return result;
+            return [.. menusToAdd.OrderBy(i => i.Title).OrderBy(i => i.Order)];
         }
     }
 }

@@ -206,13 +206,10 @@ namespace FendaVia.Influx.WebApi
 		{
 			WebServiceValidationHelper.IsNotNull(query, nameof(query));
 
-			var task = asyncFileProcessor.StartNew("Export selected configurations", cancellationToken =>
+			return asyncFileProcessor.StartNew("Export selected configurations", cancellationToken =>
 			{
-				var result = configurationExportManager.DownloadExportsResult(query);
-				return result;
+				return configurationExportManager.DownloadExportsResult(query);
 			});
-
-			return task;
 		}
 	}
 

@@ -63,8 +63,7 @@ internal class EventControllerService : IEventControllerService
         eventManager.ChangeStatus(currentEvent, info);
 
         // No chart is built after a status change, so the returned details carry a null chart.
-        ClientEventDetails clientEventDetails = eventClientConverter.Convert(currentEvent, null);
-        return clientEventDetails;
+        return eventClientConverter.Convert(currentEvent, null);
     }
 
     /// <summary>

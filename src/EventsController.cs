@@ -43,8 +43,7 @@ public class EventsController : ControllerBase
           [FromBody] WebDataQuery query)
     {
         IsNotNull(query);
-        var result = await eventControllerService.GetEventsAsync(GetEventQuery(query), query.EntityId);
-        return result;
+        return await eventControllerService.GetEventsAsync(GetEventQuery(query), query.EntityId);
     }
 
     [HttpPost]
@@ -74,9 +73,7 @@ public class EventsController : ControllerBase
     [Route("eventQueryOptions")]
     public ClientEventQueryOptions GetEventQueryOptions()
     {
-        ClientEventQueryOptions options
-            = new ClientEventQueryOptions(this.entityStore, this.authorizationChecker);
-        return options;
+        return new ClientEventQueryOptions(this.entityStore, this.authorizationChecker);
     }
 
     [HttpPost]
@@ -128,9 +125,7 @@ public class EventsController : ControllerBase
             eventQuery.Definitions.AddRange(eventDefinitionsFromQuery);
         }
 
-        var result = await eventControllerService.GetEventsAsync(eventQuery, nodeId);
-
-        return result;
+        return await eventControllerService.GetEventsAsync(eventQuery, nodeId);
     }
 
     [HttpPost]
