@@ -36,7 +36,7 @@ namespace FendaVia.Influx.WebApi
 		    // The screen opens on new and over events only.
 		    DefaultQuery = new ClientEventQuery
 		    {
-			    Statuses = new System.Collections.Generic.List<int> {(int) EventStatus.New.Id, (int) EventStatus.Over.Id}
+			    Statuses = new System.Collections.Generic.List<int> {EventStatus.New.Id, EventStatus.Over.Id}
 		    };
 	    }
 

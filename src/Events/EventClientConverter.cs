@@ -90,7 +90,7 @@ namespace FendaVia.Influx.WebApi.Events
                                     DetectedTime = eventObject.DetectedTime,
                                     StartTime = eventObject.StartTime,
                                     Severity = eventObject.Severity,
-                                    Status = EventStatus.FromId((int)eventObject.StatusId),
+                                    Status = EventStatus.FromId(eventObject.StatusId),
                                     DisplayValue = displayValue
                                 };
 
