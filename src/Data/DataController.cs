@@ -696,11 +696,10 @@ namespace FendaVia.Influx.WebApi.Data
         [Route("dataforms")]
         public DataEditFormInfo[] DataForms()
         {
-            var forms = entityStore.Entities
+            return entityStore.Entities
                                    .OfType<DataEditForm>()
                                    .Select(f => new DataEditFormInfo(f))
                                    .ToArray();
-            return forms;
         }
 
         [HttpGet]

@@ -118,15 +118,13 @@ internal class EntitySerializer
     /// </summary>
     private static List<string> SerializeDefaultProperties(EntityBase entity)
     {
-        var result = new List<string>
+        return new List<string>
         {
             $"\"id\":\"{entity.Id}\"",
             $"\"name\":\"{entity.Name.ToJsonString()}\"",
             $"\"description\":\"{entity.Description.ToJsonString()}\"",
             $"\"mnemonic\":\"{entity.Mnemonic.ToJsonString()}\""
         };
-
-        return result;
     }
 
     private static string AppendInstantDisplayValidity(IInstantDisplayValidity entity, DateTime time)
@@ -416,11 +414,10 @@ internal class EntitySerializer
             "Attributes"
         };
 
-        var result = _modelMetadata.GetTypeMetadata(entity.GetType())
+        return _modelMetadata.GetTypeMetadata(entity.GetType())
             .Properties.Where(p => 
                 !string.IsNullOrWhiteSpace(p.DataMemberName) && !excludeProperties.Contains(p.Name))
             .ToArray();
-        return result;
     }
 
     private string FormatDouble(PropertyMetadata property, EntityBase entity)

@@ -22,8 +22,7 @@ namespace FendaVia.Influx.WebApi.Data
 
         public void AddEntities(int queryDepth, params EntityBase[] entities)
         {
-            EntitySerializerInformation entityInformation = new EntitySerializerInformation(entities, queryDepth);
-            this.entities.Add(entityInformation);
+            this.entities.Add(new EntitySerializerInformation(entities, queryDepth));
         }
 
         public async Task<string[]> SerializeAsync(FendaVia.Em2s.IServiceProvider serviceProvider, TimeContext timeContext,
