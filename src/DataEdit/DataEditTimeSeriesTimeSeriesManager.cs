@@ -157,14 +157,13 @@ namespace FendaVia.Influx.WebApi.DataEdit
 
             return dataSamplesWithColumnId.Select(dataSamplesWithColumnId =>
             {
-                var columnResponse = new FormColumnResponse
+                return new FormColumnResponse
                 {
                     Id = dataSamplesWithColumnId.ColumnId,
                     Data = CreateFormDoubleDataSampleResponses(dataSamplesWithColumnId, scalarTimeSeries?.Quantity),
                     DataType = dataType,
                     DataSamplesType = FormDataSamplesType.Scalar
                 };
-                return columnResponse;
             }).ToList();
         }
 
@@ -189,25 +188,22 @@ namespace FendaVia.Influx.WebApi.DataEdit
 
             return dataSamplesWithColumnId.Select(dataSamplesWithColumnId =>
             {
-                var columnResponse = new FormColumnResponse
+                return new FormColumnResponse
                 {
                     Id = dataSamplesWithColumnId.ColumnId,
                     Data = dataSamplesWithColumnId.DataSamples
                         .Select(dataSample =>
                         {
-                            var tableDataSampleResponse = new FormTableTimeSeriesResponse
+                            return new FormTableTimeSeriesResponse
                             {
                                 Time = dataSample.Time,
                                 TabValues = CreateFormTableDataSampleResponses(dataSample, scalarTablePatternTimeSeries?.Quantity),
                                 Status = ClientDataLoader.ConvertClientDataSampleStatus(dataSample.Status)
                             };
-
-                            return tableDataSampleResponse;
                         }).ToList(),
                     DataType = dataType,
                     DataSamplesType = FormDataSamplesType.Table
                 };
-                return columnResponse;
             }).ToList();
         }
 

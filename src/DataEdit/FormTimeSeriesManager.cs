@@ -149,13 +149,11 @@ namespace FendaVia.Influx.WebApi.DataEdit
 
         private async Task<DataSamplesWithColumnId<T>> CreateObservedAndForecastDataSamplesWithColumnIdFrom<T>(TimeSeriesBase<T> timeSeriesBase, int columnId, TimeContext timeContext, DateTime startTime, DateTime? endTime = null, CancellationToken cancellationToken = default)
         {
-            var dataSamplesWithColumn = new DataSamplesWithColumnId<T>()
+            return new DataSamplesWithColumnId<T>()
             {
                 ColumnId = columnId,
                 DataSamples = await this.GetObservedAndForecastDataSamplesAsync(timeSeriesBase, timeContext, startTime, endTime, cancellationToken).ConfigureAwait(false),
             };
-
-            return dataSamplesWithColumn;
         }
 
         private Task DeleteObservedDataSamplesAsync<T>(TimeSeriesBase<T> timeSeriesBase, DateTime startTime, DateTime endTime, CancellationToken cancellationToken = default)
