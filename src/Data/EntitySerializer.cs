@@ -141,7 +141,7 @@ internal class EntitySerializer
         yield return "\"quantityId\": null";
         yield return "\"time\":null";
         yield return "\"value\":null";
-        yield return "\"displayValue\":\"---\"";
+        yield return $"\"displayValue\":\"{DefaultDisplayValue}\"";
         yield return "\"isValid\": false";
         yield return "\"isMissing\": true";
     }
@@ -219,7 +219,7 @@ internal class EntitySerializer
         {
             result.Add("\"time\":null");
             result.Add("\"value\":null");
-            result.Add("\"displayValue\":\"---\"");
+            result.Add($"\"displayValue\":\"{DefaultDisplayValue}\"");
             result.Add("\"isValid\":false");
             result.Add("\"quality\":\"bad\"");
             result.Add("\"isMissing\":true");
