@@ -858,7 +858,7 @@ namespace FendaVia.Influx.WebApi.Data
 
         private IInfluxDataSourceContext CreateDataSourceContext()
         {
-              return new InfluxDataSourceContext(entityStore); ;
+            return new InfluxDataSourceContext(entityStore);
         }
     }
 }
