@@ -49,7 +49,7 @@ namespace FendaVia.Influx.WebApi.Configuration
 
             foreach (var property in properties)
             {
-                var instance = (object)property.GetValue(source);
+                var instance = property.GetValue(source);
                 if (instance == null)
                     continue;
 

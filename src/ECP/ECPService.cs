@@ -449,7 +449,7 @@ public class ECPService : IECPService
     /// </summary>
     private static SteadyFlowAreaProperties GetSteadyFlowProperty(RainArea rainArea)
     {
-        var steadyFlowAreaProperties = ((InfluxEntity)rainArea).GetAttachedProperty<SteadyFlowAreaProperties>();
+        var steadyFlowAreaProperties = rainArea.GetAttachedProperty<SteadyFlowAreaProperties>();
         if (steadyFlowAreaProperties is null)
         {
             TraceSource.TraceWarning($"No steady flow properties found for '{rainArea.Name}' ({rainArea.Id})");
@@ -459,7 +459,7 @@ public class ECPService : IECPService
 
     private static ECPComputation InitializeComputationInformation(DateTime startTime, DateTime endTime, CollectionSystemBase entity)
     {
-        var steadyFlowAreaProperties = ((InfluxEntity)entity).GetAttachedProperty<SteadyFlowAreaProperties>();
+        var steadyFlowAreaProperties = entity.GetAttachedProperty<SteadyFlowAreaProperties>();
         if (steadyFlowAreaProperties is null)
         {
             // Unlike GetSteadyFlowProperty, a missing property is fatal here, because the
@@ -500,7 +500,7 @@ public class ECPService : IECPService
     {
         // This walks up the ancestors to the nearest CollectionSewageSystem and returns null when
         // there is none.
-        var parent = ((EntityBase)entity).Parent;
+        var parent = entity.Parent;
         while (parent is not null)
         {
             if (parent is CollectionSewageSystem collectionSewageSystem)
