@@ -125,8 +125,7 @@ public class ECPService : IECPService
                 continue;
             }
 
-            var imperviousSurface = GetAreaImperviousSurface(rainArea);
-            area.ImperviousSurface = imperviousSurface;
+            area.ImperviousSurface = GetAreaImperviousSurface(rainArea);
             area.NetworkLength = ConvertToClientFormattedDoubleValue((rainArea as CollectionSystemBase).NetworkLength, networkLengthQuantitySymbol);
         }
 
@@ -318,8 +317,7 @@ public class ECPService : IECPService
         var validDays = GetValidDays(intervals, timeseriesSamples);
         var entityPartialResult = BuildPartialResults(ecpComputation, validDays);
         var validIntervals = FilterIntervalsWithPartialResults(entityPartialResult, validDays);
-        var result = new EntityPartialResultWithValidIntervals { EntityPartialResult = entityPartialResult, ValidIntervals = validIntervals };
-        return result;
+        return new EntityPartialResultWithValidIntervals { EntityPartialResult = entityPartialResult, ValidIntervals = validIntervals };
     }
 
     private LinkedEntityConfiguration BuildLinkedEntity(ECPComputation entityComputation, LinkedEntityConfigurationPartialResults partialResults, InfluxPeriodInterval[] intervals)
@@ -344,7 +342,7 @@ public class ECPService : IECPService
 
         var waterproofingCoefficient = GetWaterproofingCoefficient(surfaceToUse, activeArea);
 
-        var linkedEntityConfiguration = new LinkedEntityConfiguration(entityComputation.Entity)
+        return new LinkedEntityConfiguration(entityComputation.Entity)
         {
             RainfallPerOverVolumeSamples = new ECPResult<ClientVector2DDataSample>(linearParElementResult),
             LinearProduction = new ECPResult<ClientInstantValue>(intervalsWithECP.AsEnumerable()),
@@ -358,8 +356,6 @@ public class ECPService : IECPService
             WaterproofingCoefficient = ConvertToClientFormattedDoubleValue(waterproofingCoefficient, GetSymbol(percentQuantity), decimalPlaces: 1),
             InfiltrationDensityQuantitySymbol = StringHelper.FormatCurrentCulture(EcpReportResources.InfiltrationDensityQuantitySymbol, GetSymbol(volumeQuantity))
         };
-
-        return linkedEntityConfiguration;
     }
 
     private EntityConfiguration BuildEntityConfiguration(ECPComputation currentEntityComputation, EntityConfigurationPartialResult partialResult, InfluxPeriodInterval[] validIntervals)
@@ -388,7 +384,7 @@ public class ECPService : IECPService
 
         var waterproofingCoefficient = GetWaterproofingCoefficient(surfaceToUse, activeArea);
 
-        var entityConfiguration = new EntityConfiguration(currentEntityComputation.Entity)
+        return new EntityConfiguration(currentEntityComputation.Entity)
         {
             InstantEcppSample = new ECPResult<ClientInstantValue>(GetInstantValueSummed(startTime, ecppSamples, volumeQuantity).AsEnumerable()),
             InstantEcpmSample = new ECPResult<ClientInstantValue>(GetInstantValueSummed(startTime, ecpmSamples, volumeQuantity).AsEnumerable()),
@@ -410,8 +406,6 @@ public class ECPService : IECPService
             EcpmDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecpmSamples, volumeQuantity),
             EcpWasteDailyVolume = GetInstantValueNormalized(startTime, partialIntervals.Length, ecpwSamples, volumeQuantity)
         };
-
-        return entityConfiguration;
     }
 
     /// <summary>
@@ -439,9 +433,7 @@ public class ECPService : IECPService
             return ClientFormattedDoubleValue.CreateEmpty();
         }
 
-        var surface = ConvertToClientFormattedDoubleValue(areaImperviousSurface.Value, imperviousSurfaceQuantitySymbol);
-
-        return surface;
+        return ConvertToClientFormattedDoubleValue(areaImperviousSurface.Value, imperviousSurfaceQuantitySymbol);
     }
 
     /// <summary>
@@ -516,8 +508,7 @@ public class ECPService : IECPService
     {
         var sampleSum = samples.Sum(s => s.Value);
         var dataSample = DataSampleHelper.CreateRaw(time, sampleSum);
-        var instantValue = new ClientInstantValue(dataSampleConverter.GetFormattedDataSample(quantity, dataSample));
-        return instantValue;
+        return new ClientInstantValue(dataSampleConverter.GetFormattedDataSample(quantity, dataSample));
     }
 
     private ComputePeriod GetComputePeriod(DateTime startTime, DateTime endTime)
@@ -542,8 +533,7 @@ public class ECPService : IECPService
         }
 
         var dataSample = DataSampleHelper.CreateRaw(time, value);
-        var instantValue = new ClientInstantValue(dataSampleConverter.GetFormattedDataSample(quantity, dataSample));
-        return instantValue;
+        return new ClientInstantValue(dataSampleConverter.GetFormattedDataSample(quantity, dataSample));
     }
 
     private ClientFormattedDoubleValue GetSurfaceToUse(CollectionSystemBase entity, DateTime time, Quantity quantity = null)
@@ -562,8 +552,7 @@ public class ECPService : IECPService
         }
 
         var dataSample = DataSampleHelper.CreateRaw(time, surface.Value);
-        var instantValue = new ClientFormattedDoubleValue(dataSampleConverter.GetFormattedDataSample(quantity, dataSample));
-        return instantValue;
+        return new ClientFormattedDoubleValue(dataSampleConverter.GetFormattedDataSample(quantity, dataSample));
     }
 
     private IEnumerable<ClientInstantValue> ConvertToClientInstantValue(IEnumerable<DataSample<double>> samples, Quantity quantity = null)
@@ -587,8 +576,7 @@ public class ECPService : IECPService
         // depends on the server culture.
         var formattedValue = decimalPlaces.HasValue ? Math.Round(value.Value, decimalPlaces.Value).ToString() : value.ToString();
         var fullValue = formattedValue + " " + symbol;
-        var surface = new ClientFormattedDoubleValue(value, formattedValue, fullValue);
-        return surface;
+        return new ClientFormattedDoubleValue(value, formattedValue, fullValue);
     }
 
     private static InfluxPeriodInterval[] FilterIntervalsWithPartialResults(IEnumerable<LinkedEntityConfigurationPartialResults> partialResults, InfluxPeriodInterval[] validIntervals)
@@ -693,12 +681,11 @@ public class ECPService : IECPService
 
     private EntityConfigurationPartialResult BuildPartialResults(ECPComputation currentEntityComputation, InfluxPeriodInterval[] validIntervals)
     {
-        var partialResult = new EntityConfigurationPartialResult
+        return new EntityConfigurationPartialResult
         {
             EcpmSamples = currentEntityComputation.ComputeEcpmDataSamples(ecpComputationService, validIntervals).ToArray(),
             EcppSamples = currentEntityComputation.ComputeEcppDataSamples(ecpComputationService, validIntervals).ToArray(),
             EcpwSamples = currentEntityComputation.ComputeEcpwasteDataSamples(ecpComputationService, validIntervals).ToArray()
         };
-        return partialResult;
     }
 }
