@@ -52,8 +52,7 @@ namespace FendaVia.Influx.WebApi.ECP
             // Entity is cast to RainArea without a check, so a collection system of another type
             // throws here. A null rain series gives an empty sample set rather than null.
             var sampleSeries = ((RainArea)Entity).GetRawRainTimeSeries();
-            var rainSamples = sampleSeries?.GetValidDataSamples(startTime, endTime);
-            this.rainSamples = rainSamples ?? Array.Empty<DataSample<double>>();
+            this.rainSamples = sampleSeries?.GetValidDataSamples(startTime, endTime) ?? Array.Empty<DataSample<double>>();
         }
 
         /// <summary>

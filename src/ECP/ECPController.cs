@@ -59,8 +59,6 @@ IUserNameProvider userNameProvider) : ControllerBase
     {
         Em2s.ValidationHelper.IsNotNull(request);
 
-        var task = asyncFileProcessor;
-
         request.Start = request.Start.TruncateMillisecond();
         request.End = request.End.TruncateMillisecond();
         // set in controller because in method it's isolated and not able to inject mandatory services
@@ -70,7 +68,7 @@ IUserNameProvider userNameProvider) : ControllerBase
         string userName = httpContextAccessor.HttpContext?.User?.Identity?.Name;
         // Recorded before the task starts so the background work can see which user asked for it.
         userNameProvider.SetUserName(userName);
-        return task.StartNew($"Rendering report '{nameof(EcpReport)}'", _ =>
+        return asyncFileProcessor.StartNew($"Rendering report '{nameof(EcpReport)}'", _ =>
         {
             var exporter = new CsvEcpReportExporter(ecpService, quantityService, clientTimeZone);
             // The report always covers every child of the sewage system hierarchy, whatever entity
