@@ -211,7 +211,7 @@ public class ECPService : IECPService
             var filteredPartialResult = FilterEntityConfigurationPartialResults(partialResults.EntityPartialResult, partialResults.ValidIntervals);
             var linearPartElementFilterResult = currentEntityComputation.ComputeRainPerOverVolume(ecpComputationService, rainEventRepository, executionEntityStore, partialResults.ValidIntervals);
             var rainFalls = currentEntityComputation.ComputeRainfall(dataSampleConverter, precipitationQuantity);
-            var theoreticalWaterTightness = node.TheoreticalRejectionPerCapita;
+            var theoreticalRejectionPerCapita = node.TheoreticalRejectionPerCapita;
             var activeArea = VectorMathHelper.ComputeActiveArea([.. linearPartElementFilterResult.Select(s => s.Value)]);
             var yRegression = VectorMathHelper.ComputeLinearRegression(linearPartElementFilterResult.ToClientVector2DDataSample(request.Start, dataSampleConverter, volumeQuantity, precipitationQuantity));
 
@@ -237,7 +237,7 @@ public class ECPService : IECPService
                 // This is the mean daily wastewater of the valid days in display units divided by
                 // the theoretical rejection per capita. For example, 3000 over 30 valid days is 100
                 // per day, and 100 / 0.15 gives about 667.
-                headerEntity.TheoreticalPopulationEquivalent = ecpwFormatted.Value / partialResults.ValidIntervals.Length / theoreticalWaterTightness;
+                headerEntity.TheoreticalPopulationEquivalent = ecpwFormatted.Value / partialResults.ValidIntervals.Length / theoreticalRejectionPerCapita;
                 headerEntity.RainAccumulationArea = precipitationQuantity.ConvertAndFormatToDisplayUnit(rainFalls.Sum(sample => sample.Value)).FormattedValue;
                 headerEntity.ActiveSurface = activeArea;
                 headerEntity.CorrelationCoefficient = percentQuantity.ConvertAndFormatToDisplayUnit(yRegression.CorrelationCoefficient).FormattedValue;
