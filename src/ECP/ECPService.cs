@@ -331,7 +331,7 @@ public class ECPService : IECPService
 
         // Filtering partial result to only kepp samples on intervals
         entityComputation.FilterSamplesOnIntervals(intervals);
-        var intervalsWithECP = entityComputation.ComputeLinearInfiltration(ecpComputationService, intervals, dataSampleConverter, volumeQuantity);
+        var linearInfiltration = entityComputation.ComputeLinearInfiltration(ecpComputationService, intervals, dataSampleConverter, volumeQuantity);
         var ecppSamples = partialResults.EcppSamples;
         var ecpmSamples = partialResults.EcpmSamples;
         var linearProd = entityComputation.ComputeRainPerOverVolume(ecpComputationService, rainEventRepository, executionEntityStore, intervals).ToArray();
@@ -345,7 +345,7 @@ public class ECPService : IECPService
         return new LinkedEntityConfiguration(entityComputation.Entity)
         {
             RainfallPerOverVolumeSamples = new ECPResult<ClientVector2DDataSample>(linearParElementResult),
-            LinearProduction = new ECPResult<ClientInstantValue>(intervalsWithECP.AsEnumerable()),
+            LinearProduction = new ECPResult<ClientInstantValue>(linearInfiltration.AsEnumerable()),
             EcppSamples = new ECPResult<ClientInstantValue>(GetInstantValueNormalized(startTime, intervals.Length, ecppSamples, volumeQuantity).AsEnumerable()),
             EcpmSamples = new ECPResult<ClientInstantValue>(GetInstantValueNormalized(startTime, intervals.Length, ecpmSamples, volumeQuantity).AsEnumerable()),
             VolumeQuantitySymbol = GetSymbol(volumeQuantity),
