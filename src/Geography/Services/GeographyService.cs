@@ -258,7 +258,7 @@ public class GeographyService : IGeographyService
     {
         // Only nodes carrying an InfluxEntity are kept, grouped by runtime type so that a
         // requested base type can match every derived type through IsAssignableFrom.
-        var entitiesTags = hierarchyService.GetAllNodes(StandardHierarchies.Default).Where(node => node.Entity != null && node.Entity is InfluxEntity).GroupBy(node => node.Entity.GetType()).ToDictionary(n => n.Key, nodes => nodes.ToList());
+        var nodesByEntityType = hierarchyService.GetAllNodes(StandardHierarchies.Default).Where(node => node.Entity != null && node.Entity is InfluxEntity).GroupBy(node => node.Entity.GetType()).ToDictionary(n => n.Key, nodes => nodes.ToList());
         var localizableTypes = types
             .Where(t =>
                 !t.FullName.StartsWith(em2sNamespace) &&
@@ -266,7 +266,7 @@ public class GeographyService : IGeographyService
             .ToReadOnlyCollection();
         var clrTypes = entities
             .Select(entity => GetLocalizableEntityMetadata(entity, localizableTypes)?.ClrType).OfType<Type>().Distinct();
-        var nodes = entitiesTags
+        var nodes = nodesByEntityType
             .Where(node => clrTypes.Any(x => x.IsAssignableFrom(node.Key))).SelectMany(node => node.Value);
 
         if (filters.Length > 0)
