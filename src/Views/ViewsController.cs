@@ -230,12 +230,12 @@ namespace FendaVia.Influx.WebApi.Views
         public ActionResult<EditItem> GetMenuItem(string id)
         {
             Guid menuId = WebServiceValidationHelper.ParseGuidId(id, "id");
-            var client = this.clientService.GetMenuItems(false).ToList();
-            var item = client.SingleOrDefault(i => i.Id == menuId);
+            var menuItems = this.clientService.GetMenuItems(false).ToList();
+            var item = menuItems.SingleOrDefault(i => i.Id == menuId);
 
             if (item == null)
             {
-                item = client.Where(x => x.Children != null).SelectMany(x => x.Children).ToList().SingleOrDefault(x => x.Id == menuId);
+                item = menuItems.Where(x => x.Children != null).SelectMany(x => x.Children).ToList().SingleOrDefault(x => x.Id == menuId);
 
                 if (item == null)
                 {
