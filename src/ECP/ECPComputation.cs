@@ -102,8 +102,8 @@ namespace FendaVia.Influx.WebApi.ECP
                 return ClientInstantValue.CreateEmpty();
             }
 
-            var ECPPAdd = ECPToAdd.ECPPVolumes.SelectMany(series => series.DataSamples).Select(sample => sample);
-            var ECPPSubstract = ECPToSubstract.ECPPVolumes.SelectMany(series => series.DataSamples).Select(sample => sample);
+            var ECPPAdd = ECPToAdd.ECPPVolumes.SelectMany(series => series.DataSamples);
+            var ECPPSubstract = ECPToSubstract.ECPPVolumes.SelectMany(series => series.DataSamples);
 
             var linearInfiltrationFactor = computationService.ComputeAreaLinearInfiltrationFactor(intervals, ECPPAdd, ECPPSubstract, Entity.NetworkLength.Value);
 
