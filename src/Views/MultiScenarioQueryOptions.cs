@@ -5,9 +5,9 @@ namespace FendaVia.Influx.WebApi.Views
     /// </summary>
     public class MultiScenarioQueryOptions
     {
-        //
-        // Résumé :
-        //     Gets the ids the simulations to compare in multi scenario query.
+        /// <summary>
+        /// Gets the ids of the simulations to compare in multi scenario query.
+        /// </summary>
         public int[] SimulationIds { get; set; }
     }
 }
