@@ -49,9 +49,8 @@ namespace FendaVia.Influx.WebApi.ECP
         {
             ECPToAdd = GetVolumes(startTime, endTime, steadyFlowAreaProperty.SteadyFlowDiagModelAdd);
             ECPToSubstract = GetVolumes(startTime, endTime, steadyFlowAreaProperty.SteadyFlowDiagModelSub);
-            // Entity is cast to RainArea without a check, so a collection system of another type
-            // throws here. A null rain series gives an empty sample set rather than null.
-            var sampleSeries = ((RainArea)Entity).GetRawRainTimeSeries();
+            // A null rain series gives an empty sample set rather than null.
+            var sampleSeries = Entity.GetRawRainTimeSeries();
             this.rainSamples = sampleSeries?.GetValidDataSamples(startTime, endTime) ?? Array.Empty<DataSample<double>>();
         }
 
